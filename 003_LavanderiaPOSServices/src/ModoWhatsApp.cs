@@ -1,0 +1,12 @@
+using LavanderiaPOS.Core.Models;
+using LavanderiaPOS.Core.Attributes;
+using LavanderiaPOS.Core.Settings;
+using System.Drawing.Printing;
+
+namespace LavanderiaPOS.Services
+{
+    /// <summary>
+    /// How WhatsApp messages are opened: automatic, web, or desktop.
+    /// </summary>
+    public enum ModoWhatsApp { Automatico, Web, Escritorio }
+}

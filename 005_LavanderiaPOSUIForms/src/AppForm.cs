@@ -1,0 +1,68 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using LavanderiaPOS.Core;
+
+namespace LavanderiaPOS.UI.Forms
+{
+    /// <summary>Formulario base: aplica el ícono de la app y limita su tamaño al área visible del monitor.</summary>
+    public class AppForm : Form
+    {
+        /// <summary>
+        /// Shared by every form, so the executable's icon is extracted only once per process.
+        /// </summary>
+        static Icon _iconoApp;
+
+        protected AppForm()
+        {
+            try
+            {
+                _iconoApp ??= Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+                if (_iconoApp != null) Icon = _iconoApp;
+            }
+            catch
+            {
+                // El ícono es solo cosmético; no debe impedir abrir el formulario.
+            }
+        }
+
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            AjustarAlMonitor();
+        }
+
+        /// <summary>
+        /// Evita que una ventana pase de la barra de Windows o nazca fuera del escritorio.
+        /// </summary>
+        protected void AjustarAlMonitor()
+        {
+            // Maximized or minimized windows are left untouched.
+            if (WindowState != FormWindowState.Normal) return;
+
+            var area = Screen.FromControl(this).WorkingArea;
+            // A 16 px margin is kept inside the working area. For example, a 1024x768 form on a
+            // 1366x728 area becomes 1024x712.
+            int maximoAncho = Math.Min(Width, area.Width - 16);
+            int maximoAlto = Math.Min(Height, area.Height - 16);
+            if (maximoAncho != Width || maximoAlto != Height)
+            {
+                // Scrolling is enabled so content cut off by the smaller size can still be
+                // reached.
+                HabilitarScroll();
+                // Cleared first, because a MinimumSize larger than the new size would stop the
+                // shrink.
+                MinimumSize = Size.Empty;
+                Size = new Size(maximoAncho, maximoAlto);
+            }
+
+            // Math.Max keeps the top-left corner inside the working area even when the form is
+            // still wider or taller than it.
+            Location = new Point(
+                area.Left + Math.Max(0, (area.Width - Width) / 2),
+                area.Top + Math.Max(0, (area.Height - Height) / 2));
+        }
+
+        protected virtual void HabilitarScroll() => AutoScroll = true;
+    }
+}
