@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using Kodomo.Access.Backups;
+using Dalrarel.Access.Backups;
 using LavanderiaPOS.Data;
 using LavanderiaPOS.Data.Repositories;
 using LavanderiaPOS.Services.Tenancy;

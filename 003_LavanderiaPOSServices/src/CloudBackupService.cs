@@ -8,9 +8,8 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
-using Kodomo.Access;
-using Kodomo.Access.Backups;
-using Kodomo.Access.Local;
+using Dalrarel.Access;
+using Dalrarel.Access.Backups;
 using LavanderiaPOS.Data;
 namespace LavanderiaPOS.Services
 {
@@ -30,7 +29,7 @@ namespace LavanderiaPOS.Services
         private readonly object statusLock = new object();
         public string LastSummaryError { get; private set; }
         public string LastError { get; private set; }
-        public async Task PublishDailySummary(Kodomo.Access.Reports.CloudDailySummary summary)
+        public async Task PublishDailySummary(Dalrarel.Access.Reports.CloudDailySummary summary)
         {
             CloudDeviceState node = State();
             // Non-primary or unauthorized computers return silently; a null summary is rejected
@@ -50,7 +49,7 @@ namespace LavanderiaPOS.Services
             catch (Exception ex) { LastSummaryError = ex.Message; throw; }
         }
 
-        public async Task<Kodomo.Access.Reports.CloudDailySummary> GetBranchSummary(CloudReply owner, string branchId, DateTime date)
+        public async Task<Dalrarel.Access.Reports.CloudDailySummary> GetBranchSummary(CloudReply owner, string branchId, DateTime date)
         {
             if (app != null) CloudAccountValidation.RequireAdmin(app, "reportes.utilidad");
             CloudDeviceState node = State();
@@ -478,7 +477,7 @@ namespace LavanderiaPOS.Services
         public string FrequentBackupsDirectory => Path.Combine(CompleteBackupsDirectory, "automaticos");
         private string boundReportClient;
         /// <summary>Returns a principal-signed proof using the same device account as backups.</summary>
-        public Func<string, string, Kodomo.Access.Reports.SignedRequest> ReportProof { get; set; }
+        public Func<string, string, Dalrarel.Access.Reports.SignedRequest> ReportProof { get; set; }
         /// <summary>Invoked after this computer replaces the branch's previous primary.</summary>
         public Action AfterPrimaryReplacement { get; set; }
 

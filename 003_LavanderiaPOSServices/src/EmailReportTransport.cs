@@ -1,6 +1,6 @@
 using System.Net.Http;
 using System.Threading.Tasks;
-using Kodomo.Access.Reports;
+using Dalrarel.Access.Reports;
 using LavanderiaPOS.Data;
 using LavanderiaPOS.Data.Repositories;
 

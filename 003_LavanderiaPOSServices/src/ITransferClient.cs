@@ -1,6 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Kodomo.Access.Transfers;
+using Dalrarel.Access.Transfers;
 
 namespace LavanderiaPOS.Services
 {

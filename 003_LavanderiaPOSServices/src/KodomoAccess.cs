@@ -1,4 +1,4 @@
-using System; using System.IO; using System.Linq; using System.Net; using System.Net.Http; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using Dapper; using Kodomo.Access; namespace LavanderiaPOS.Services {
+using System; using System.IO; using System.Linq; using System.Net; using System.Net.Http; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using Dapper; using Dalrarel.Access; namespace LavanderiaPOS.Services {
 public sealed class EmailAccessClient : IDisposable {
  /// <summary>
  /// Only https is accepted, or plain http when the host is loopback; any other scheme throws before

@@ -1,6 +1,4 @@
 using LavanderiaPOS.Core.Models;
-using LavanderiaPOS.Core.Attributes;
-using LavanderiaPOS.Core.Settings;
 using System.Drawing.Printing;
 
 namespace LavanderiaPOS.Services

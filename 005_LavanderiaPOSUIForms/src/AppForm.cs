@@ -32,35 +32,37 @@ namespace LavanderiaPOS.UI.Forms
             AjustarAlMonitor();
         }
 
+        protected void AjustarAlMonitor() => AjustarAlMonitor(this, HabilitarScroll);
+
         /// <summary>
         /// Evita que una ventana pase de la barra de Windows o nazca fuera del escritorio.
         /// </summary>
-        protected void AjustarAlMonitor()
+        internal static void AjustarAlMonitor(Form form, Action habilitarScroll)
         {
             // Maximized or minimized windows are left untouched.
-            if (WindowState != FormWindowState.Normal) return;
+            if (form.WindowState != FormWindowState.Normal) return;
 
-            var area = Screen.FromControl(this).WorkingArea;
+            var area = Screen.FromControl(form).WorkingArea;
             // A 16 px margin is kept inside the working area. For example, a 1024x768 form on a
             // 1366x728 area becomes 1024x712.
-            int maximoAncho = Math.Min(Width, area.Width - 16);
-            int maximoAlto = Math.Min(Height, area.Height - 16);
-            if (maximoAncho != Width || maximoAlto != Height)
+            int maximoAncho = Math.Min(form.Width, area.Width - 16);
+            int maximoAlto = Math.Min(form.Height, area.Height - 16);
+            if (maximoAncho != form.Width || maximoAlto != form.Height)
             {
                 // Scrolling is enabled so content cut off by the smaller size can still be
                 // reached.
-                HabilitarScroll();
+                habilitarScroll();
                 // Cleared first, because a MinimumSize larger than the new size would stop the
                 // shrink.
-                MinimumSize = Size.Empty;
-                Size = new Size(maximoAncho, maximoAlto);
+                form.MinimumSize = Size.Empty;
+                form.Size = new Size(maximoAncho, maximoAlto);
             }
 
             // Math.Max keeps the top-left corner inside the working area even when the form is
             // still wider or taller than it.
-            Location = new Point(
-                area.Left + Math.Max(0, (area.Width - Width) / 2),
-                area.Top + Math.Max(0, (area.Height - Height) / 2));
+            form.Location = new Point(
+                area.Left + Math.Max(0, (area.Width - form.Width) / 2),
+                area.Top + Math.Max(0, (area.Height - form.Height) / 2));
         }
 
         protected virtual void HabilitarScroll() => AutoScroll = true;

@@ -100,7 +100,7 @@ namespace LavanderiaPOS.UI.Forms
             finally { body.ResumeLayout(true); ResumeLayout(true); }
         }
         private void Copy(string text) { AccessStyle.Add(stack, AccessStyle.Copy(text)); }
-        private static Control CreateLogo()
+        internal static Control CreateLogo()
         {
             var picture = new IntegratedLogo { Width = 160, Height = 54, BackColor = Color.White };
             // A missing resource leaves the logo without an image. The bitmap is copied because an

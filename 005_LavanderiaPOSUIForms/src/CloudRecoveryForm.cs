@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using LavanderiaPOS.Services;
 using LavanderiaPOS.UI.Controls;
-using Kodomo.Access.Backups;
+using Dalrarel.Access.Backups;
 namespace LavanderiaPOS.UI.Forms;
 public sealed class CloudRecoveryForm : AppForm
 {

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using LavanderiaPOS.Services;
+using LavanderiaPOS.Core.Enums;
 using LavanderiaPOS.UI.Controls;
 
 namespace LavanderiaPOS.UI.Forms

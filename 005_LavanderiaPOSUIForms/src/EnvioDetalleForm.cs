@@ -149,7 +149,7 @@ namespace LavanderiaPOS.UI.Forms
                 // 3 → "3".
                 int i = _grid.Rows.Add(false, d.OrdenFolio, d.ClienteNombre, d.Categoria ?? "", d.Descripcion, d.Color ?? "", d.Cantidad.ToString("0.###") + " " + d.Unidad.Display(),
                     d.CantidadRegresada.ToString("0.###"), d.CantidadPendiente.ToString("0.###"), d.Observacion ?? "", d.FechaPrometida.HasValue ? d.FechaPrometida.Value.ToString("dd/MM HH:mm") : "-",
-                    d.Regresado ? "Completo" : e.Estatus == EstatusEnvio.Cancelada ? "Cancelada" : d.CantidadRegresada > 0 ? "Parcial" : "Fuera");
+                    d.Regresado ? "Completo" : e.Estatus == EstatusEnvio.Cancelado ? "Cancelada" : d.CantidadRegresada > 0 ? "Parcial" : "Fuera");
                 DataGridViewRow row = _grid.Rows[i];
                 row.Tag = d;
                 row.Cells["estado"].ToolTipText = d.FechaRegreso.HasValue ? "Último regreso: " + d.FechaRegreso.Value.ToString("dd/MM/yyyy HH:mm") : "Sin entradas registradas";
@@ -258,7 +258,7 @@ namespace LavanderiaPOS.UI.Forms
                 Cambio = true;
                 Recargar();
                 // The status is read after Recargar, so "complete" reflects the reloaded batch.
-                MessageBox.Show(this, n + " prenda(s) marcadas como regresadas." + (_envio.Estatus == EstatusEnvio.Completo ? "\nLa relación quedó completa." : ""), "Regreso de maquila");
+                MessageBox.Show(this, n + " prenda(s) marcadas como regresadas." + (_envio.Estatus == EstatusEnvio.Regresado ? "\nLa relación quedó completa." : ""), "Regreso de maquila");
             }
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "No se pudo registrar"); Recargar(); }
         }

@@ -370,11 +370,11 @@ namespace LavanderiaPOS.UI.Forms
                 row.Tag = e;
                 switch (e.Estatus)
                 {
-                    case EstatusEnvio.Abierta: row.Cells["estatus"].Style.ForeColor = Theme.Verde; break;
+                    case EstatusEnvio.Enviado: row.Cells["estatus"].Style.ForeColor = Theme.Verde; break;
                     case EstatusEnvio.Parcial: row.Cells["estatus"].Style.ForeColor = Color.FromArgb(230, 120, 0); break;
                     // A closed list greys the whole row; the other states only color the status
                     // cell.
-                    case EstatusEnvio.Cerrada: row.DefaultCellStyle.ForeColor = Theme.TextoTenue; break;
+                    case EstatusEnvio.Regresado: row.DefaultCellStyle.ForeColor = Theme.TextoTenue; break;
                 }
             }
         }

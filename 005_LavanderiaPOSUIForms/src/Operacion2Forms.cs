@@ -41,7 +41,7 @@ namespace LavanderiaPOS.UI.Forms
             _cboFiltro = new ComboBox { Location = new Point(80, 12), Width = 180, DropDownStyle = ComboBoxStyle.DropDownList,
                 Font = Theme.Fuente(10F) };
             _cboFiltro.Items.Add("Todos (en proceso)");
-            foreach (EstatusOrden e in new[] { EstatusOrden.Recibida, EstatusOrden.EnProceso, EstatusOrden.Maquila,
+            foreach (EstatusOrden e in new[] { EstatusOrden.Recibido, EstatusOrden.EnProceso, EstatusOrden.Maquila,
                 EstatusOrden.Lavado, EstatusOrden.Planchado, EstatusOrden.Terminada })
                 _cboFiltro.Items.Add(e.Display());
             // The index is set before the handler is attached, so Cargar doesn't run here; the
@@ -124,7 +124,7 @@ namespace LavanderiaPOS.UI.Forms
                     .FirstOrDefault(e => e.Display() == disp);
             }
             IEnumerable<Orden> ordenes = _app.Ordenes.Listar(filtro, false, null, null, _txtBuscar.Text, 300)
-                .Where(o => o.Estatus != EstatusOrden.Entregada && o.Estatus != EstatusOrden.Cancelada);
+                .Where(o => o.Estatus != EstatusOrden.Entregado && o.Estatus != EstatusOrden.Cancelado);
             Dictionary<int, string> fuera = new Dictionary<int, string>();
             // If the maquila lookup throws, the grid still loads with the Maquila column blank.
             try

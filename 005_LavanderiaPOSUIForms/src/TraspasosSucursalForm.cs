@@ -95,7 +95,7 @@ namespace LavanderiaPOS.UI.Forms
             AccessStyle.Add(body, volver);
         }
 
-        private static Kodomo.Access.Backups.CloudReply VerifyOwner(AppServices app, IWin32Window owner)
+        private static Dalrarel.Access.Backups.CloudReply VerifyOwner(AppServices app, IWin32Window owner)
         {
             // Reuses the cloud backup dialog for the "traspasos.configurar" check. The verified
             // account is returned only on OK.

@@ -120,7 +120,7 @@ namespace LavanderiaPOS.Data.Repositories
                         {
                             Id = GetInt(r, "id"), AperturaId = GetInt(r, "apertura_id"),
                             UsuarioId = GetInt(r, "usuario_id"),
-                            Tipo = GetString(r, "tipo") == "ingreso" ? TipoMovimientoCaja.Ingreso : TipoMovimientoCaja.Egreso,
+                            Tipo = GetString(r, "tipo") == "ingreso" ? TipoMovimientoCaja.Ingreso : TipoMovimientoCaja.Salida,
                             Concepto = GetString(r, "concepto"), Monto = GetDecimal(r, "monto"),
                             Referencia = GetString(r, "referencia"), Fecha = GetDate(r, "fecha")
                         });

@@ -121,6 +121,7 @@ namespace LavanderiaPOS.Data.Repositories
                             EsInventariable = true,
                             Stock = GetDecimal(r, "stock"),
                             StockMinimo = GetDecimal(r, "stock_minimo"),
+                            CodigoBarras = GetString(r, "codigo_barras"),
                             Activo = GetBool(r, "activo"),
                             CategoriaNombre = GetString(r, "cat_nombre")
                         });

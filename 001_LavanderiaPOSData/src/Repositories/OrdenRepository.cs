@@ -251,6 +251,9 @@ namespace LavanderiaPOS.Data.Repositories
         }
 
         public List<Orden> Listar(EstatusOrden? estatus, bool? entregada, DateTime? desde, DateTime? hasta, string texto, int limite = 200)
+            => Listar(estatus, entregada, desde, hasta, texto, limite, null);
+
+        private List<Orden> Listar(EstatusOrden? estatus, bool? entregada, DateTime? desde, DateTime? hasta, string texto, int limite, int? clienteId)
         {
             var lista = new List<Orden>();
             using (var conn = Open())
@@ -260,6 +263,7 @@ namespace LavanderiaPOS.Data.Repositories
                 // orders whose client row does not exist.
                 cmd.CommandText = @"SELECT o.*, c.nombre AS cli_nombre, c.telefono AS cli_tel
                                     FROM ordenes o JOIN clientes c ON c.id=o.cliente_id WHERE 1=1";
+                if (clienteId.HasValue) { cmd.CommandText += " AND o.cliente_id=@cli"; cmd.Parameters.Add(P("@cli", clienteId.Value)); }
                 if (estatus.HasValue) { cmd.CommandText += " AND o.estatus=@est"; cmd.Parameters.Add(P("@est", estatus.Value.ToString())); }
                 if (entregada.HasValue) { cmd.CommandText += " AND o.entregada=@ent"; cmd.Parameters.Add(P("@ent", entregada.Value ? 1 : 0)); }
                 // desde is truncated to midnight so the whole first day is included.
@@ -313,9 +317,8 @@ namespace LavanderiaPOS.Data.Repositories
 
         public List<Orden> PorCliente(int clienteId, int limite = 100)
         {
-            // This reuses Listar with no filters and keeps only this client's orders.
-            return Listar(null, null, null, null, null, limite)
-                .FindAll(o => o.ClienteId == clienteId);
+            // This reuses Listar filtered by this client, so the limit counts only its orders.
+            return Listar(null, null, null, null, null, limite, clienteId);
         }
 
         public void CambiarEstatus(int ordenId, EstatusOrden anterior, EstatusOrden nuevo, int usuarioId)

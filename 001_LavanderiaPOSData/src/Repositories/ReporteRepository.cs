@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
-using LavanderiaPOS.Core.Interfaces;
 using LavanderiaPOS.Core.Models;
 
 namespace LavanderiaPOS.Data.Repositories

@@ -54,7 +54,7 @@ namespace LavanderiaPOS.Services.Licensing
             catch { /* no-EC en este equipo → probar RSA */ }
 
             // 2) RSA heredado — respaldo para licencias más antiguas o si ECDSA falló.
-            return LicenseToken.Verificar(clave, PublicKeyXml, ref d);
+            return LicenseToken.Verificar(clave, PublicKeyXml, out d);
         }
 
         internal static System.Security.Cryptography.ECParameters PublicaEc()

@@ -13,7 +13,22 @@ namespace LavanderiaPOS.Services.Red
         static readonly JavaScriptSerializer S = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 300 };
         public static string Write(object o) { return S.Serialize(o); }
         public static T Read<T>(string s) { return (T)S.Deserialize(s, typeof(T)); }
-        public static object Read(string s, Type t) { return S.Deserialize(s, t); }
+        /// <summary>
+        /// Argumentos y resultados de la red: JavaScriptSerializer devuelve las fechas en UTC y aquí
+        /// regresan a la hora local, como las guarda el servidor.
+        /// </summary>
+        public static object Read(string s, Type t) { return HoraLocal(S.Deserialize(s, t)); }
+
+        static object HoraLocal(object o)
+        {
+            // DateTime.MinValue (fecha sin capturar) se deja tal cual para que siga siendo default.
+            if (o is DateTime d) return d.Kind == DateTimeKind.Utc && d != DateTime.MinValue ? d.ToLocalTime() : d;
+            if (o == null || o is string || o is decimal || o.GetType().IsPrimitive || o.GetType().IsEnum) return o;
+            if (o is System.Collections.IList l) { for (int i = 0; i < l.Count; i++) l[i] = HoraLocal(l[i]); return o; }
+            foreach (var p in o.GetType().GetProperties())
+                if (p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0) p.SetValue(o, HoraLocal(p.GetValue(o)));
+            return o;
+        }
     }
 
     /// <summary>Llamada remota: nombre de interfaz, método y argumentos serializados a JSON.</summary>

@@ -124,7 +124,7 @@ namespace LavanderiaPOS.Services.Tickets
                 doc.Add(TicketLine.Texto2("Destino: " + envio.DestinoNombre, TicketAlign.Left, true, 8f));
             if (!string.IsNullOrWhiteSpace(envio.UsuarioNombre))
                 doc.Add(TicketLine.Texto2("Envía: " + envio.UsuarioNombre, TicketAlign.Left, false, 8f));
-            if (envio.Estatus != EstatusEnvio.EnTransito)
+            if (envio.Estatus != EstatusEnvio.Enviado)
                 doc.Add(TicketLine.Texto2("Estatus: " + envio.Estatus.Display(), TicketAlign.Left, true, 8f));
             if (!string.IsNullOrWhiteSpace(envio.Observaciones))
                 doc.Add(TicketLine.Texto2("Obs: " + envio.Observaciones, TicketAlign.Left, false, 7.5f));
