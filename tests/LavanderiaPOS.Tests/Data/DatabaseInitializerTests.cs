@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Dapper;
 using LavanderiaPOS.Data;
@@ -22,6 +23,21 @@ namespace LavanderiaPOS.Tests.Data
                         Assert.Contains(t, tablas);
                     Assert.Equal(1, c.ExecuteScalar<int>("SELECT count(*) FROM configuracion_negocio WHERE id=1"));
                 }
+            }
+        }
+
+        [Fact]
+        public void RechazaUnArchivoDeOtraAplicacionSinTocarlo()
+        {
+            using (var db = new BaseTemporal())
+            {
+                var ajena = new SqliteConnectionFactory(Path.Combine(db.Carpeta, "otra.db"));
+                using (var c = ajena.OpenConnection())
+                    c.Execute("CREATE TABLE usuarios (id INTEGER PRIMARY KEY, correo TEXT)");
+
+                Assert.Throws<InvalidDataException>(() => new DatabaseInitializer(ajena).EnsureCreated());
+                using (var c = ajena.OpenConnection())
+                    Assert.Equal(new[] { "usuarios" }, c.Query<string>("SELECT name FROM sqlite_master WHERE type='table'"));
             }
         }
     }
