@@ -51,7 +51,7 @@ namespace LavanderiaPOS.Services
             Informes.EnsureCloudPrimary = Nube.EnsureReportPrimary;
             Informes.AfterVerified = Nube.EnsureReportPrimary;
             Traspasos = new TransferService(Factory,
-                new TransferClient(null, "https://pos-nube.example/lavanderia-local-traspasos/api/v1/"),
+                new TransferClient(null, RaizNube() + "lavanderia-local-traspasos/api/v1/"),
                 () => {
                     var st = Nube.State();
                     if (st?.Branch == null) return null;
@@ -71,7 +71,7 @@ namespace LavanderiaPOS.Services
             var session = new OnlineLocalSession(this);
             var authority = new OnlineLocalAuth(this);
             CorreoAcceso = new EmailAccessService(Factory, authority, session, OnlineConfig, new EmailAccessClient(
-                "https://pos-nube.example/lavanderia-local-acceso/api/v1/"),
+                RaizNube() + "lavanderia-local-acceso/api/v1/"),
                 Environment.MachineName,
                 "nRPMukh6YkiLD+OpEokAOVju9oUswUadHf/dgEGW4bvyuvdjvXdrHZp2xet1xUmYayqu8a9pRDEZjqFTUKoe53KWDmZDaHcPPWI0SDtqdj2fwIsnKV3JMhqTUFkGAoWau2jaTvpetmzKH7t5NPb2LOgJAmrbuvrav/OjvNv9VETTTcPUPiPSqwGNK5E4pvDQo8uut1V/MyUSN+DPPEwTUIx28slXDjsruUQaMFrgAtewXrYT4qTRjLGrRWPspgXQ/43JiE6CxY7nRwFBAoh6ePOX5usLUIHS0XegPlYYr1vrX9qAMh7qyj6IQHObIqTVdxVjP3Uw+CZDv2DwXTTJp7Dqg3r+2GrnTj6WS0dlz17VnH58MxFzONBv40vJOBVmUYG42UwjEKeWfvfKA/9f5OQYrrAyp1vIy7xyxzf58HPtyEx+5VYtqQXPGGnZ3NPI2kXfDx2OREBKzr6LitaxWoXZi6CQ4Xg2yi/Adv3Vbv9MppXup+h7SkwgFo6Fg4uR",
                 "AQAB", "lavanderia-access-20261112");
@@ -332,6 +332,15 @@ namespace LavanderiaPOS.Services
             return System.IO.Path.Combine(System.IO.Path.Combine(carpeta, "LavanderiaPOS"), "lavanderia.db");
         }
 
+        public static string RaizNube()
+        {
+            // A non-blank LAVANDERIAPOS_NUBE value is used as the root of the online services,
+            // trimmed. Otherwise the root is the maker's.
+            var ambiente = Environment.GetEnvironmentVariable("LAVANDERIAPOS_NUBE");
+            if (!string.IsNullOrWhiteSpace(ambiente)) return ambiente.Trim();
+            return "https://pos-nube.example/";
+        }
+
         public long RevisionSesion { get; private set; }
         private Core.Models.Usuario usuarioActual;
         public Core.Models.Usuario UsuarioActual
@@ -402,7 +411,7 @@ namespace LavanderiaPOS.Services
         /// Created lazily under the lock, at most one instance; null when there is no local
         /// Factory.
         /// </summary>
-        public BranchInventoryService InventarioSucursales { get { lock (inventoryCloudGate) return Factory != null ? inventoryCloud ?? (inventoryCloud = new BranchInventoryService(this, null, "https://pos-nube.example/lavanderia-local-respaldos/api/v1/")) : null; } }
+        public BranchInventoryService InventarioSucursales { get { lock (inventoryCloudGate) return Factory != null ? inventoryCloud ?? (inventoryCloud = new BranchInventoryService(this, null, RaizNube() + "lavanderia-local-respaldos/api/v1/")) : null; } }
     }
 
     /// <summary>Configuración local de la recepción en red. No incluye URL ni token.</summary>

@@ -20,10 +20,10 @@ namespace LavanderiaPOS.Services
         private readonly AppServices app; private readonly HttpClient http;
         public string UltimoError { get; private set; }
 
-        public BranchInventoryService(AppServices app, HttpMessageHandler handler = null, string baseUrl = "https://inventario-nube.example/lavanderia-local-respaldos/api/v1/")
+        public BranchInventoryService(AppServices app, HttpMessageHandler handler = null, string baseUrl = null)
         {
             this.app = app ?? throw new ArgumentNullException(nameof(app));
-            var uri = new Uri(baseUrl);
+            var uri = new Uri(baseUrl ?? AppServices.RaizNube() + "lavanderia-local-respaldos/api/v1/");
             // Only HTTPS is allowed, except plain HTTP to a loopback address.
             if (uri.Scheme != "https" && !(uri.IsLoopback && uri.Scheme == Uri.UriSchemeHttp)) throw new ArgumentException("El inventario de sucursales requiere HTTPS.");
             // Redirects are not followed, so a 3xx reply is a failure in Request. Responses are

@@ -82,12 +82,12 @@ namespace LavanderiaPOS.Services
         /// uploadTimeout must be above zero and at most 15 minutes, which is the HttpClient
         /// timeout, so the upload limit can always fire first.
         /// </summary>
-        public CloudBackupClient(string baseUrl = "https://cloud-backup.example/lavanderia-local-respaldos/api/v1/", HttpMessageHandler handler = null, TimeSpan? uploadTimeout = null)
+        public CloudBackupClient(string baseUrl = null, HttpMessageHandler handler = null, TimeSpan? uploadTimeout = null)
         {
             this.uploadTimeout = uploadTimeout ?? TimeSpan.FromMinutes(15);
             if (this.uploadTimeout <= TimeSpan.Zero || this.uploadTimeout > TimeSpan.FromMinutes(15))
                 throw new ArgumentOutOfRangeException("uploadTimeout");
-            var endpoint = new Uri(baseUrl);
+            var endpoint = new Uri(baseUrl ?? AppServices.RaizNube() + "lavanderia-local-respaldos/api/v1/");
             // Plain http is accepted only for loopback addresses.
             if (endpoint.Scheme != "https" && !(endpoint.IsLoopback && endpoint.Scheme == "http"))
                 throw new ArgumentException("Los respaldos requieren HTTPS.");

@@ -72,7 +72,7 @@ namespace LavanderiaPOS.Services
             CloudBackupClient remote = null, string stateDirectory = null, AppServices app = null)
         {
             // A full path keeps the data folder consistent however it was passed in.
-            this.app = app; this.factory = factory; this.data = Path.GetFullPath(data); this.version = version; this.primary = primary; this.remote = remote ?? new CloudBackupClient("https://backups.example/lavanderia-local-respaldos/api/v1/");
+            this.app = app; this.factory = factory; this.data = Path.GetFullPath(data); this.version = version; this.primary = primary; this.remote = remote ?? new CloudBackupClient(AppServices.RaizNube() + "lavanderia-local-respaldos/api/v1/");
             statePath = StatePath(factory.DatabasePath, stateDirectory);
         }
         /// <summary>

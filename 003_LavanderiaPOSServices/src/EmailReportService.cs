@@ -85,7 +85,7 @@ namespace LavanderiaPOS.Services
 
         public EmailReportService(AppServices app) : this(app.Factory,
             new ReportIdentity(app.Factory.DatabasePath, null),
-            new EmailReportClient("https://reports.example/lavanderia-local-informes/api/v1/"),
+            new EmailReportClient(AppServices.RaizNube() + "lavanderia-local-informes/api/v1/"),
             app, app.Equipo, app.EsTerminal) { }
 
         public static string NormalizeEmail(string value)

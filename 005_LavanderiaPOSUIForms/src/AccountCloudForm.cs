@@ -53,7 +53,7 @@ namespace LavanderiaPOS.UI.Forms
         {
             this.app = app ?? throw new ArgumentNullException(nameof(app));
             // When no client is supplied, a client for a fixed endpoint is created here.
-            remote = client ?? new CloudBackupClient("https://lavanderia-respaldos.example/lavanderia-local-respaldos/api/v1/", null, null);
+            remote = client ?? new CloudBackupClient(AppServices.RaizNube() + "lavanderia-local-respaldos/api/v1/", null, null);
             Name = "CentroCuentaNube";
             Text = "Cuenta y nube · Mi Lavandería";
             Font = new Font("Segoe UI", 10);

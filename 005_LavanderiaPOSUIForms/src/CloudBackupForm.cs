@@ -41,7 +41,7 @@ namespace LavanderiaPOS.UI.Forms
             this.accountOnly = accountOnly;
             this.existingLoginOnly = existingLoginOnly;
             this.authorizationPermission = authorizationPermission ?? "config.cambiar";
-            remote = client ?? new CloudBackupClient("https://backups.example/lavanderia-local-respaldos/api/v1/");
+            remote = client ?? new CloudBackupClient(AppServices.RaizNube() + "lavanderia-local-respaldos/api/v1/");
             Text = "Cuenta y sucursales · Mi Lavandería"; Name = "CuentaRespaldosNube"; Font = Theme.Fuente(9.5f);
             ClientSize = new Size(690, 700); MinimumSize = new Size(550, 500); StartPosition = FormStartPosition.CenterParent;
             AutoScaleMode = AutoScaleMode.Dpi;
@@ -49,7 +49,7 @@ namespace LavanderiaPOS.UI.Forms
             // The prefilled address comes from the first non-blank source: the linked device
             // state, then the two config keys. It is an empty string when none has a value.
             emailValue = new[] { services?.Nube?.State()?.Email, services?.OnlineConfig?.Get("nube.correo", ""),
-                services?.OnlineConfig?.Get("cuenta.compartida.correo", "") }
+                services?.OnlineConfig?.Get(EmailServicesSetupDraft.EmailKey, "") }
                 .FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? "";
             // Closing is blocked while an operation runs, unless that operation already set
             // DialogResult to OK. The success paths call Close from inside Run while busy is still

@@ -24,7 +24,7 @@ public sealed class CloudRecoveryForm : AppForm
     public CloudRecoveryForm(string destination, CloudBackupClient? client = null)
     {
         this.destination = Path.GetFullPath(destination ?? throw new ArgumentNullException(nameof(destination)));
-        remote = client ?? new CloudBackupClient("https://backup.example/lavanderia-local-respaldos/api/v1/", null, null);
+        remote = client ?? new CloudBackupClient(AppServices.RaizNube() + "lavanderia-local-respaldos/api/v1/", null, null);
         Text = "Recuperar Mi Lavandería de la nube";
         Name = "RecuperarLavanderiaNube";
         ClientSize = new(710, 640);

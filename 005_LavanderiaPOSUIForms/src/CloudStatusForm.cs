@@ -26,7 +26,7 @@ namespace LavanderiaPOS.UI.Forms
   public CloudStatusForm(AppServices services,CloudBackupClient client=null)
   {
    // With no client passed in, the form builds its own client against the fixed cloud endpoint.
-   this.services=services??throw new ArgumentNullException(nameof(services));remote=client??new CloudBackupClient("https://nube.example/lavanderia-local-respaldos/api/v1/",null,null);
+   this.services=services??throw new ArgumentNullException(nameof(services));remote=client??new CloudBackupClient(AppServices.RaizNube()+"lavanderia-local-respaldos/api/v1/",null,null);
    Text="Nube y sucursales · Mi Lavandería";Name="EstadoNubeLavanderia";ClientSize=new Size(900,760);MinimumSize=new Size(650,540);Font=Theme.Fuente(9.5f);StartPosition=FormStartPosition.CenterParent;BackColor=AccessStyle.Soft;
    var outer=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(24),ColumnCount=1,RowCount=3};
    outer.RowStyles.Add(new RowStyle(SizeType.AutoSize));outer.RowStyles.Add(new RowStyle(SizeType.Percent,100));outer.RowStyles.Add(new RowStyle(SizeType.AutoSize));

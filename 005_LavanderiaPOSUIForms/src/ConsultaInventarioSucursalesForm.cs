@@ -97,7 +97,7 @@ public sealed class ConsultaInventarioSucursalesForm : AppForm
     private async Task Authorize()
     {
         Require();
-        using var dialog = new CloudBackupForm(app, admin: true, verifyOnly: true);
+        using var dialog = new CloudBackupForm(app, null, true, true, null, null);
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         var next = dialog.VerifiedAccount;
         if (next is null || string.IsNullOrEmpty(next.Token)) return;
@@ -110,7 +110,7 @@ public sealed class ConsultaInventarioSucursalesForm : AppForm
         var accepted = false;
         try
         {
-            var response = await new CP("https://backup.example/lavanderia-local-respaldos/api/v1/").Request("branches", next.Token!);
+            var response = await new CP(AppServices.RaizNube() + "lavanderia-local-respaldos/api/v1/").Request("branches", next.Token!);
             // Checked again after the await because the linked state can change while the request
             // is pending.
             Require();

@@ -330,7 +330,7 @@ namespace LavanderiaPOS.UI.Forms
                     if (!string.IsNullOrEmpty(_app.Nube.BoundAccount) &&
                         respuesta.AccountId != _app.Nube.BoundAccount)
                     { respuesta.Token = null; throw new InvalidOperationException("Usa el correo administrador de la cuenta vinculada a esta sucursal."); }
-                    var principal = await new CloudBackupClient("https://respaldos.example/lavanderia-local-respaldos/api/v1/")
+                    var principal = await new CloudBackupClient(AppServices.RaizNube() + "lavanderia-local-respaldos/api/v1/")
                         .Request("branches", respuesta.Token);
                     // If the form closed during the request, the new token is discarded instead of
                     // being stored.

@@ -17,7 +17,7 @@ namespace LavanderiaPOS.Core.Models
         {
             if (valor == null || valor is DBNull) return "";
             if (tipo == ColTipo.Texto) return valor.ToString();
-            if (tipo == ColTipo.Fecha || tipo == ColTipo.DateTime || tipo == ColTipo.FechaHora)
+            if (tipo == ColTipo.Fecha || tipo == ColTipo.FechaHora)
             {
                 DateTime f;
                 if (valor is DateTime d) f = d;
@@ -28,11 +28,11 @@ namespace LavanderiaPOS.Core.Models
             decimal n;
             try { n = Convert.ToDecimal(valor, CultureInfo.InvariantCulture); }
             catch { return valor.ToString(); }
-            if (tipo == ColTipo.Dinero || tipo == ColTipo.Moneda) return n.ToString("$#,##0.00");
+            if (tipo == ColTipo.Dinero) return n.ToString("$#,##0.00");
             if (tipo == ColTipo.Entero) return n.ToString("#,##0");
             if (tipo == ColTipo.Decimal2) return n.ToString("0.00");
             if (tipo == ColTipo.Porcenta) return n.ToString("0.##") + "%";
-            // Cantidad y Numero: hasta tres decimales, como las cantidades de las órdenes.
+            // Cantidad (y su otro nombre, Numero): hasta tres decimales, como las cantidades de las órdenes.
             return n.ToString("#,##0.###");
         }
 
