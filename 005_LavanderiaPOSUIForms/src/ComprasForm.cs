@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using LavanderiaPOS.Core.Enums;
 using LavanderiaPOS.Services;
+using RecepcionRed = LavanderiaPOS.Services.RecepcionRed;
 using LavanderiaPOS.UI.Controls;
 
 namespace LavanderiaPOS.UI.Forms
@@ -136,7 +137,7 @@ namespace LavanderiaPOS.UI.Forms
             {
                 // Backend: red (cliente) o local/Principal (sesión propia).
                 Func<RecepcionRed.Request, RecepcionRed.Response> backend =
-                    _app.Factory == null ? new RecepcionRed.RecepcionCompartidaService(_app).Local : (Func<RecepcionRed.Request, RecepcionRed.Response>)null;
+                    _app.Factory != null ? new RecepcionRed.RecepcionCompartidaService(_app).Local : (Func<RecepcionRed.Request, RecepcionRed.Response>)null;
                 using (var f = new RecepcionCompartidaForm(backend, null, _app.Equipo))
                     if (f.ShowDialog(this) == DialogResult.OK && f.CompraConfirmada) Cargar();
             }

@@ -73,7 +73,7 @@ internal sealed class ConexionRecepcionForm:Form{
  private async Task Entrar(){var nombre=usuario.Text.Trim();var clave=password.Text;password.Clear();if(nombre.Length==0||clave.Length==0)throw new ArgumentException("Escribe el usuario y la contraseña de la sucursal vinculada.");var cliente=new Client(vinculo!);var sesion=await Task.Run(()=>cliente.Send(new Request{Action="login",Name=nombre,Password=clave}));try{
    using var acciones=new Form();TransferUi.Setup(acciones,$"Sucursal {sesion.Name}",545,187);var panel=new FlowLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(14)};
    // Errors here are outside Ejecutar, so they are shown in a message box over the actions window.
-   if(sesion.CanUseReception)panel.Controls.Add(TransferUi.Action("Recibir mercancía","AbrirRecepcionVinculada",()=>{try{using var pantalla=new RecepcionCompartidaForm(cliente.Send,new RecepcionTerminal(cliente,sesion.UserId!.Value,vinculo!.Equipo),sesion.Name);pantalla.ShowDialog(acciones);}catch(Exception ex){MessageBox.Show(acciones,ex.Message,acciones.Text);}},175));
+   if(sesion.CanUseReception)panel.Controls.Add(TransferUi.Action("Recibir mercancía","AbrirRecepcionVinculada",()=>{try{using var pantalla=new RecepcionCompartidaForm(cliente.Send,new RecepcionTerminal(cliente,sesion.UserId,vinculo!.Equipo),sesion.Name);pantalla.ShowDialog(acciones);}catch(Exception ex){MessageBox.Show(acciones,ex.Message,acciones.Text);}},175));
    acciones.Controls.Add(panel);acciones.ShowDialog(this);
   }finally{try{await Task.Run(()=>cliente.Send(new Request{Action="logout"}));}catch{}}
  }

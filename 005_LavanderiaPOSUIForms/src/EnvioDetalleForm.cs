@@ -7,7 +7,6 @@ using LavanderiaPOS.Core.Enums;
 using LavanderiaPOS.Core.Models;
 using LavanderiaPOS.Services;
 using LavanderiaPOS.UI.Controls;
-using LavanderiaPOS.UI.Printing;
 
 namespace LavanderiaPOS.UI.Forms
 {

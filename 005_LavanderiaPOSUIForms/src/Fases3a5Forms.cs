@@ -1,5 +1,5 @@
 using System; using System.Drawing; using System.Drawing.Drawing2D; using System.Drawing.Imaging; using System.IO; using System.Linq; using System.Windows.Forms;
-using LavanderiaPOS.Core.Entities; using LavanderiaPOS.Core.Models; using LavanderiaPOS.Services; using LavanderiaPOS.Services.Hardware; using LavanderiaPOS.Services.Multicaja; using LavanderiaPOS.UI.Controls;
+using LavanderiaPOS.Core.Models; using LavanderiaPOS.Services; using LavanderiaPOS.UI.Controls;
 namespace LavanderiaPOS.UI.Forms {
 /// <summary>
 /// Cards are added in display order. The last argument disables a card unless its condition holds,

@@ -375,7 +375,7 @@ namespace LavanderiaPOS.UI.Forms
 
         private void SeleccionarCliente()
         {
-            using (var frm = new ClientesForm(_app, seleccionar: true))
+            using (var frm = new ClientesForm(_app, modoSeleccion: true))
                 if (frm.ShowDialog(this) == DialogResult.OK && frm.Seleccionado != null)
                 {
                     _cliente = frm.Seleccionado;

@@ -21,7 +21,7 @@ namespace ServidorNube
         private readonly string datos;
         private readonly Estado estado;
         private readonly List<(RutaAttribute Ruta, Func<Solicitud, Respuesta> Atiende)> rutas;
-        /// <summary>Llave propia del servidor; su módulo en base64 es el valor de LAVANDERIAPOS_NUBE_LLAVE.</summary>
+        /// <summary>Llave propia del servidor; LAVANDERIAPOS_NUBE_LLAVE nombra el archivo con su parte pública.</summary>
         private readonly RSA llave;
 
         /// <summary>Uso: ServidorNube.exe [--puerto 8787] [--datos ./nube-datos]; el puerto también por LAVANDERIAPOS_NUBE_PUERTO.</summary>
@@ -33,7 +33,7 @@ namespace ServidorNube
             listener.Prefixes.Add("http://127.0.0.1:" + puerto + "/");
             listener.Start();
             Console.WriteLine("Datos: " + servidor.datos);
-            Console.WriteLine("LAVANDERIAPOS_NUBE_LLAVE=" + servidor.LlavePublica);
+            Console.WriteLine("LAVANDERIAPOS_NUBE_LLAVE=" + Path.Combine(servidor.datos, "llave-publica.xml"));
             Console.WriteLine("Servidor de nube listo: LAVANDERIAPOS_NUBE=http://127.0.0.1:" + puerto + "/");
             while (true)
             {
@@ -58,13 +58,11 @@ namespace ServidorNube
             string privada = Path.Combine(datos, "llave.xml");
             if (File.Exists(privada)) llave.FromXmlString(File.ReadAllText(privada));
             else File.WriteAllText(privada, llave.ToXmlString(true));
-            File.WriteAllText(Path.Combine(datos, "llave-publica.txt"), LlavePublica + "\n");
+            File.WriteAllText(Path.Combine(datos, "llave-publica.xml"), llave.ToXmlString(false));
             rutas = (from metodo in typeof(Servidor).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
                      from ruta in metodo.GetCustomAttributes<RutaAttribute>()
                      select (ruta, (Func<Solicitud, Respuesta>)Delegate.CreateDelegate(typeof(Func<Solicitud, Respuesta>), this, metodo))).ToList();
         }
-
-        public string LlavePublica => Convert.ToBase64String(llave.ExportParameters(false).Modulus);
 
         private void Atender(HttpListenerContext contexto)
         {

@@ -40,8 +40,7 @@ namespace LavanderiaPOS.Services.Licensing
         /// </summary>
         private static bool VerificarClave(string clave, out LicenciaDatos d)
         {
-            // Assigned first because out requires it before any return. The RSA verifier then
-            // receives it by ref.
+            // Assigned first because out requires it before any return.
             d = null;
             // 1) Clave corta ECDSA. Si la verificación lanza, se prueba con el verificador RSA de abajo.
             try

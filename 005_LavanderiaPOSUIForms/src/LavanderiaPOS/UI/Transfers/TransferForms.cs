@@ -234,7 +234,7 @@ namespace LavanderiaPOS.UI.Transfers
             // The permission is checked before the range, so a user without rights gets the
             // permission error even for a bad value.
             if (!Can("config.cambiar")) throw new InvalidOperationException("Tu usuario no puede cambiar los avisos.");
-            if (hours < 1 || hours > 168) throw new ArgumentException("Elige de1 a168 horas.");
+            if (hours < 1 || hours > 168) throw new ArgumentException("Elige de 1 a 168 horas.");
             services.OnlineConfig.Guardar("traspasos.alerta-horas", hours.ToString(CultureInfo.InvariantCulture));
             // Reloads the settings so the next State call reads the saved hours.
             services.OnlineConfig.Recargar();
