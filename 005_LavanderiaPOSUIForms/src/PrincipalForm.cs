@@ -49,7 +49,7 @@ namespace LavanderiaPOS.UI.Forms
             Controls.Add(menu);
             Controls.Add(_estado);
             Controls.Add(Theme.Header("Mi Lavandería · " + negocio.Nombre));
-            Activated += (s, e) => MostrarEstado();
+            MostrarEstado();
         }
 
         void Boton(FlowLayoutPanel menu, string texto, Color normal, Color hover, Func<Form> abrir, bool requiereCaja = false)
