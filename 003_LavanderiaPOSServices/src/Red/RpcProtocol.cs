@@ -19,6 +19,19 @@ namespace LavanderiaPOS.Services.Red
         /// </summary>
         public static object Read(string s, Type t) { return HoraLocal(S.Deserialize(s, t)); }
 
+        // JavaScriptSerializer no llena KeyValuePair (sus propiedades son de solo lectura); el
+        // resumen de los reportes viaja como {Key, Value}.
+        static Json() { S.RegisterConverters(new JavaScriptConverter[] { new ConvertidorPar() }); }
+
+        sealed class ConvertidorPar : JavaScriptConverter
+        {
+            public override IEnumerable<Type> SupportedTypes { get { return new[] { typeof(KeyValuePair<string, string>) }; } }
+            public override object Deserialize(IDictionary<string, object> d, Type t, JavaScriptSerializer s)
+            { return new KeyValuePair<string, string>(d["Key"] as string, d["Value"] as string); }
+            public override IDictionary<string, object> Serialize(object o, JavaScriptSerializer s)
+            { var par = (KeyValuePair<string, string>)o; return new Dictionary<string, object> { { "Key", par.Key }, { "Value", par.Value } }; }
+        }
+
         static object HoraLocal(object o)
         {
             // DateTime.MinValue (fecha sin capturar) se deja tal cual para que siga siendo default.
