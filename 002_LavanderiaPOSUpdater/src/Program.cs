@@ -41,7 +41,10 @@ internal static class Program
             {
                 // Written only after every check passes; it tells the app it may exit.
                 File.WriteAllText(readyPath, "ready");
-                if (!p.WaitForExit(120_000))
+                // Mono cannot wait on a process it did not start, so the exit is polled.
+                var limite = DateTime.UtcNow.AddMinutes(2);
+                while (!p.HasExited && DateTime.UtcNow < limite) Thread.Sleep(250);
+                if (!p.HasExited)
                     throw new IOException("El punto de venta sigue abierto. Se canceló la actualización.");
             }
             // From here the app has closed, so it is reopened even if the install later fails.

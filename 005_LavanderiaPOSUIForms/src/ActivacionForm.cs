@@ -26,8 +26,6 @@ namespace LavanderiaPOS.UI.Forms
             BtnAceptar.Text = "Activar";
             BtnAceptar.Click += (s, e) => Activar();
             BtnCancelar.Text = alInicio ? "Salir" : "Cerrar";
-            // Al iniciar no hay ventana detrás: se muestra en la barra de tareas.
-            ShowInTaskbar = alInicio;
         }
 
         private void ConstruirCuerpo()

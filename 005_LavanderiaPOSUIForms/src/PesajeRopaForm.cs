@@ -8,7 +8,8 @@ namespace LavanderiaPOS.UI.Forms
     /// <summary>
     /// Lectura en vivo de la báscula de este equipo. Muestra los kilos y, si la báscula envía una
     /// trama que no se acepta, el motivo. Con "Usar este peso" devuelve en Peso la lectura
-    /// vigente. Sin lector propio se crea uno sobre el puerto configurado y se libera al cerrar.
+    /// vigente. Si no se le da un lector, crea el suyo sobre el puerto configurado y lo libera al
+    /// cerrar.
     /// </summary>
     public class PesajeRopaForm : ModalForm
     {

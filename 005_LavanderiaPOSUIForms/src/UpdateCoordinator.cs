@@ -21,7 +21,7 @@ namespace LavanderiaPOS.UI.Forms
 
         public static void Show(IWin32Window owner, AppServices app)
         {
-            var exe = Application.ExecutablePath;
+            var exe = typeof(UpdateCoordinator).Assembly.Location;
             var actual = Version.Parse(FileVersionInfo.GetVersionInfo(exe).FileVersion);
             byte[] json;
             UpdateManifest manifest;
@@ -33,7 +33,7 @@ namespace LavanderiaPOS.UI.Forms
             }
             catch (Exception ex)
             {
-                MessageBox.Show(owner, "No se pudo consultar si hay una versión nueva.\n\n" + ex.Message, Titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(owner, "No se pudo comprobar si hay una versión nueva.\n\n" + ex.Message, Titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             finally { Cursor.Current = Cursors.Default; }
@@ -79,7 +79,12 @@ namespace LavanderiaPOS.UI.Forms
                 MessageBox.Show(owner, "No se instaló la actualización.\n\n" + ex.Message, Titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            Application.Exit();
+            // Mono loses an Application.Exit made inside a modal dialog, so the dialog closes first and the exit
+            // runs in the main window's loop.
+            var salir = new System.Windows.Forms.Timer { Interval = 100 };
+            salir.Tick += (s, e) => { salir.Dispose(); Application.Exit(); };
+            salir.Start();
+            (owner as Form)?.Close();
         }
 
         /// <summary>El release.json de la última versión publicada, o null si el canal no tiene ninguna.</summary>
