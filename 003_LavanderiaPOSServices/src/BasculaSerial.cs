@@ -207,7 +207,18 @@ namespace LavanderiaPOS.Services
             private void AlRecibir(object sender, SerialDataReceivedEventArgs args) { DatosDisponibles?.Invoke(this, EventArgs.Empty); }
             public bool IsOpen => puerto.IsOpen;
             public string PortName => puerto.PortName;
-            public void Open() => puerto.Open();
+            public void Open()
+            {
+                puerto.Open();
+                // Mono never raises DataReceived, so there a background loop signals waiting bytes
+                // instead. It ends when the port closes.
+                if (Type.GetType("Mono.Runtime") != null) new System.Threading.Thread(Vigilar) { IsBackground = true }.Start();
+            }
+            private void Vigilar()
+            {
+                try { while (puerto.IsOpen) { if (puerto.BytesToRead > 0) AlRecibir(puerto, null); System.Threading.Thread.Sleep(100); } }
+                catch { }
+            }
             public string ReadExisting() => puerto.ReadExisting();
             public void Write(string texto) => puerto.Write(texto);
             public void Dispose() { puerto.DataReceived -= AlRecibir; puerto.Dispose(); }

@@ -187,6 +187,11 @@ namespace LavanderiaPOS.Services
                 Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
                 return true;
             }
+            catch (System.ComponentModel.Win32Exception) when (Type.GetType("Mono.Runtime") != null)
+            {
+                // Mono halla xdg-open pero no lo ejecuta desde la ejecución por shell: se le pasa la dirección directo.
+                try { Process.Start("xdg-open", "\"" + uri + "\""); return true; } catch { return false; }
+            }
             catch { return false; }
         }
     }

@@ -40,7 +40,7 @@ namespace LavanderiaPOS.UI.Forms
         internal static void AjustarAlMonitor(Form form, Action habilitarScroll)
         {
             // Maximized or minimized windows are left untouched.
-            if (form.WindowState != FormWindowState.Normal) return;
+            if (form.WindowState != FormWindowState.Normal || !form.TopLevel) return;
 
             var area = Screen.FromControl(form).WorkingArea;
             // A 16 px margin is kept inside the working area. For example, a 1024x768 form on a

@@ -134,7 +134,12 @@ public sealed class CentroSoporteForm : AppForm
     /// Shell execution lets the same call open a web address in the browser or launch an
     /// executable.
     /// </summary>
-    private static void Open(string destination) => Process.Start(new ProcessStartInfo(destination) { UseShellExecute = true });
+    private static void Open(string destination)
+    {
+        try { Process.Start(new ProcessStartInfo(destination) { UseShellExecute = true }); }
+        // Mono halla xdg-open pero no lo ejecuta desde la ejecución por shell: se le pasa la dirección directo.
+        catch (System.ComponentModel.Win32Exception) when (Type.GetType("Mono.Runtime") != null) { Process.Start("xdg-open", "\"" + destination + "\""); }
+    }
     /// <summary>
     /// Any failure to launch an option is shown as information with the portal address, and the
     /// form stays open.

@@ -26,18 +26,19 @@ namespace LavanderiaPOS.UI.Forms
             cloud = new CloudStatusForm(app, null);
             Add(tabs, "En esta computadora", local);
             Add(tabs, "Nube e historial", cloud);
+            // Shown on Load, once this form's dialog is running: Mono disables every form already
+            // visible when a dialog starts, embedded ones included.
+            Load += (s, e) => { local.Show(); cloud.Show(); };
         }
         private static void Add(System.Windows.Forms.TabControl tabs, string title, System.Windows.Forms.Form child)
         {
             var page = new System.Windows.Forms.TabPage(title);
-            // A Form can only be added to another control's Controls when TopLevel is false. It is
-            // shown last, once it is docked inside its page.
+            // A Form can only be added to another control's Controls when TopLevel is false.
             child.TopLevel = false;
             child.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
             child.Dock = System.Windows.Forms.DockStyle.Fill;
             page.Controls.Add(child);
             tabs.TabPages.Add(page);
-            child.Show();
         }
         protected override void Dispose(bool disposing)
         {

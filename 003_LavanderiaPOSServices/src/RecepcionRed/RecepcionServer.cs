@@ -236,8 +236,14 @@ namespace LavanderiaPOS.Services.RecepcionRed
             var bytes = Read<byte[]>(nombre);
             // The certificate is created once, valid from 5 minutes in the past for 5 years, and
             // saved, so the pin stays stable across restarts.
-            if (bytes == null) { using (var rsa = System.Security.Cryptography.RSA.Create()) { rsa.KeySize = 3072; using (var cert = new CertificateRequest("CN=Recepcion", rsa, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1) { CertificateExtensions = { new X509KeyUsageExtension(X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.DigitalSignature, true) } }.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(5))) { bytes = cert.Export(X509ContentType.Pfx); } } Save(nombre, bytes); }
+            if (bytes == null) { bytes = Crear(); Save(nombre, bytes); }
             return new X509Certificate2(bytes, (string)null, X509KeyStorageFlags.UserKeySet);
         }
+        /// <summary>
+        /// Kept apart from Certificado: Mono has no CertificateRequest and cannot compile a method
+        /// that names it, so there a saved certificate is still read.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static byte[] Crear() { using (var rsa = System.Security.Cryptography.RSA.Create()) { rsa.KeySize = 3072; using (var cert = new CertificateRequest("CN=Recepcion", rsa, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1) { CertificateExtensions = { new X509KeyUsageExtension(X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.DigitalSignature, true) } }.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(5))) { return cert.Export(X509ContentType.Pfx); } } }
     }
 }

@@ -58,7 +58,7 @@ namespace LavanderiaPOS.Core.Models
         public string Contacto { get; set; }
         public string Direccion { get; set; }
         public string Observaciones { get; set; }
-        public bool Activo { get; set; }
+        public bool Activo { get; set; } = true;
         public DateTime FechaCreacion { get; set; }
     }
 
