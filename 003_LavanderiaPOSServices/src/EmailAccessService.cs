@@ -57,17 +57,12 @@ namespace LavanderiaPOS.Services
             this.machine = machine;
             this.keyId = keyId;
             // For a run against the stand-in server its public key replaces the maker's.
-            var llave = Environment.GetEnvironmentVariable("LAVANDERIAPOS_NUBE_LLAVE");
-            if (!string.IsNullOrWhiteSpace(llave))
-                using (var rsa = new RSACryptoServiceProvider())
-                {
-                    rsa.FromXmlString(File.ReadAllText(llave.Trim()));
-                    var key = rsa.ExportParameters(false);
-                    modulus = Convert.ToBase64String(key.Modulus);
-                    exponent = Convert.ToBase64String(key.Exponent);
-                }
-            this.modulus = modulus;
-            this.exponent = exponent;
+            using (var rsa = LavanderiaPOS.Core.LlaveNube.Crear(modulus, exponent))
+            {
+                var key = rsa.ExportParameters(false);
+                this.modulus = Convert.ToBase64String(key.Modulus);
+                this.exponent = Convert.ToBase64String(key.Exponent);
+            }
         }
 
         /// <summary>Active local users whose recovery e-mail is this address, with their certificate.</summary>

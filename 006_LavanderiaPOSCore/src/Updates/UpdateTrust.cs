@@ -41,12 +41,8 @@ namespace LavanderiaPOS.Updates
             bool firmado;
             try
             {
-                using (var rsa = new RSACryptoServiceProvider())
+                using (var rsa = LavanderiaPOS.Core.LlaveNube.Crear(Modulo, "AQAB"))
                 {
-                    // For a run against the stand-in server its public key replaces the maker's.
-                    var llave = Environment.GetEnvironmentVariable("LAVANDERIAPOS_NUBE_LLAVE");
-                    if (!string.IsNullOrWhiteSpace(llave)) rsa.FromXmlString(File.ReadAllText(llave.Trim()));
-                    else rsa.ImportParameters(new RSAParameters { Modulus = Convert.FromBase64String(Modulo), Exponent = Convert.FromBase64String("AQAB") });
                     firmado = manifest?.Version != null && manifest.Sha256 != null && manifest.Signature != null &&
                         rsa.VerifyData(Encoding.UTF8.GetBytes(manifest.Version + "\n" + manifest.Sha256), Convert.FromBase64String(manifest.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 }
