@@ -25,7 +25,8 @@ namespace LavanderiaPOS.Tests.Nube
     /// </summary>
     public sealed class ServidorNubeFixture : IDisposable
     {
-        private readonly Process proceso;
+        private readonly int puerto;
+        private Process proceso;
         private readonly string nube = Environment.GetEnvironmentVariable("LAVANDERIAPOS_NUBE");
         private readonly string llave = Environment.GetEnvironmentVariable("LAVANDERIAPOS_NUBE_LLAVE");
         public string Datos { get; } = Path.Combine(Path.GetTempPath(), "lavpos-nube-" + Guid.NewGuid().ToString("N"));
@@ -35,18 +36,32 @@ namespace LavanderiaPOS.Tests.Nube
         {
             var escucha = new TcpListener(IPAddress.Loopback, 0);
             escucha.Start();
-            int puerto = ((IPEndPoint)escucha.LocalEndpoint).Port;
+            puerto = ((IPEndPoint)escucha.LocalEndpoint).Port;
             escucha.Stop();
+            Iniciar();
+            Raiz = "http://127.0.0.1:" + puerto + "/";
+            Environment.SetEnvironmentVariable("LAVANDERIAPOS_NUBE", Raiz);
+            Environment.SetEnvironmentVariable("LAVANDERIAPOS_NUBE_LLAVE", Path.Combine(Datos, "llave-publica.xml"));
+        }
+
+        /// <summary>Arranca el servidor en el puerto de la corrida, con los datos que ya tenga; Detener lo apaga.</summary>
+        public void Iniciar()
+        {
             proceso = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServidorNube.exe"),
                 "--puerto " + puerto + " --datos \"" + Datos + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             string linea;
             while ((linea = proceso.StandardOutput.ReadLine()) != null && !linea.StartsWith("Servidor de nube listo")) { }
             if (linea == null) throw new InvalidOperationException("El servidor de nube no arrancó.");
             // Su consola sigue escribiendo; se descarta para que no se llene.
-            Task.Run(() => proceso.StandardOutput.ReadToEnd());
-            Raiz = "http://127.0.0.1:" + puerto + "/";
-            Environment.SetEnvironmentVariable("LAVANDERIAPOS_NUBE", Raiz);
-            Environment.SetEnvironmentVariable("LAVANDERIAPOS_NUBE_LLAVE", Path.Combine(Datos, "llave-publica.xml"));
+            var salida = proceso.StandardOutput;
+            Task.Run(() => salida.ReadToEnd());
+        }
+
+        public void Detener()
+        {
+            proceso.Kill();
+            proceso.WaitForExit();
+            proceso.Dispose();
         }
 
         /// <summary>El código de seis dígitos del correo más reciente del buzón para esa dirección.</summary>
