@@ -139,7 +139,11 @@ namespace LavanderiaPOS.UI.Forms
                 Func<RecepcionRed.Request, RecepcionRed.Response> backend =
                     _app.Factory != null ? new RecepcionRed.RecepcionCompartidaService(_app).Local : (Func<RecepcionRed.Request, RecepcionRed.Response>)null;
                 using (var f = new RecepcionCompartidaForm(backend, null, _app.Equipo))
-                    if (f.ShowDialog(this) == DialogResult.OK && f.CompraConfirmada) Cargar();
+                {
+                    // La recepción sólo se cierra con «Cerrar» (Cancel), también después de confirmar la factura.
+                    f.ShowDialog(this);
+                    if (f.CompraConfirmada) Cargar();
+                }
             }
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "Recepción compartida"); }
         }
