@@ -66,6 +66,8 @@ namespace LavanderiaPOS.UI.Forms
             _txtServidor = Theme.TextBox(220);
             _txtServidor.Location = new Point(310, 368); _txtServidor.Visible = false;
             Controls.Add(_lblServidor); Controls.Add(_txtServidor);
+            // Added after the Terminal panel they overlap, so they are brought in front of it.
+            _lblServidor.BringToFront(); _txtServidor.BringToFront();
 
             pHeader.SendToBack();
         }
