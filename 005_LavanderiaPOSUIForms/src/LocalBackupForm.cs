@@ -145,12 +145,7 @@ namespace LavanderiaPOS.UI.Forms
                     "Restauración completa", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 // The program exits after a restore, so no open screen keeps working with the
                 // replaced data, and the user must log in again.
-                // Mono pierde un Application.Exit hecho dentro de un diálogo: se cierran los diálogos y la salida
-                // corre en el ciclo de la ventana principal, cuando ya no queda ninguno abierto.
-                var salir = new Timer { Interval = 100 };
-                salir.Tick += (s, e) => { foreach (Form f in Application.OpenForms) if (f.Modal) return; salir.Dispose(); Application.Exit(); };
-                salir.Start();
-                for (int i = Application.OpenForms.Count - 1; i >= 0; i--) if (Application.OpenForms[i].Modal) Application.OpenForms[i].Close();
+                Program.SalirDesdeDialogo();
             }
             catch (Exception ex)
             {

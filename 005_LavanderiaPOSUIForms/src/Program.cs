@@ -87,6 +87,18 @@ namespace LavanderiaPOS
             finally { app.Detener(); }
         }
 
+        /// <summary>
+        /// Cierra el programa desde un diálogo: Mono pierde un Application.Exit hecho dentro de uno, así que se
+        /// cierran los diálogos abiertos y la salida corre en el ciclo de la ventana principal cuando ya no queda ninguno.
+        /// </summary>
+        internal static void SalirDesdeDialogo()
+        {
+            var salir = new System.Windows.Forms.Timer { Interval = 100 };
+            salir.Tick += (s, e) => { foreach (Form f in Application.OpenForms) if (f.Modal) return; salir.Dispose(); Application.Exit(); };
+            salir.Start();
+            for (int i = Application.OpenForms.Count - 1; i >= 0; i--) if (Application.OpenForms[i].Modal) Application.OpenForms[i].Close();
+        }
+
         static bool PermiteUso(LicenseService licencia)
         {
             var estado = licencia.Estado().Estado;

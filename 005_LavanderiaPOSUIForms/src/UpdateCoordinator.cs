@@ -79,12 +79,7 @@ namespace LavanderiaPOS.UI.Forms
                 MessageBox.Show(owner, "No se instaló la actualización.\n\n" + ex.Message, Titulo, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            // Mono loses an Application.Exit made inside a modal dialog, so the dialog closes first and the exit
-            // runs in the main window's loop.
-            var salir = new System.Windows.Forms.Timer { Interval = 100 };
-            salir.Tick += (s, e) => { salir.Dispose(); Application.Exit(); };
-            salir.Start();
-            (owner as Form)?.Close();
+            Program.SalirDesdeDialogo();
         }
 
         /// <summary>El release.json de la última versión publicada, o null si el canal no tiene ninguna.</summary>
