@@ -15,6 +15,25 @@ namespace LavanderiaPOS.UI.Transfers
 {
     internal static class TransferUi
     {
+        /// <summary>
+        /// One action at a time on a screen (a click while another awaits is dropped; the wait cursor marks it).
+        /// The messages of the service are shown as written; a failure to connect gets the screen's text.
+        /// </summary>
+        internal static async void Run(WinForm form, Label message, string sinConexion, Func<System.Threading.Tasks.Task> work, Action despues)
+        {
+            if (form.UseWaitCursor) return;
+            form.UseWaitCursor = true;
+            message.Text = "";
+            try { await work(); }
+            catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException) { message.Text = ex.Message; }
+            catch (Exception) { message.Text = sinConexion; }
+            finally
+            {
+                form.UseWaitCursor = false;
+                if (!form.IsDisposed) despues();
+            }
+        }
+
         internal static Label Copy(string text, int size = 10, bool bold = false)
         {
             return new Label
