@@ -73,7 +73,7 @@ namespace LavanderiaPOS.Services
             CorreoAcceso = new EmailAccessService(Factory, authority, session, OnlineConfig, new EmailAccessClient(
                 RaizNube() + "lavanderia-local-acceso/api/v1/"),
                 Environment.MachineName,
-                "nRPMukh6YkiLD+OpEokAOVju9oUswUadHf/dgEGW4bvyuvdjvXdrHZp2xet1xUmYayqu8a9pRDEZjqFTUKoe53KWDmZDaHcPPWI0SDtqdj2fwIsnKV3JMhqTUFkGAoWau2jaTvpetmzKH7t5NPb2LOgJAmrbuvrav/OjvNv9VETTTcPUPiPSqwGNK5E4pvDQo8uut1V/MyUSN+DPPEwTUIx28slXDjsruUQaMFrgAtewXrYT4qTRjLGrRWPspgXQ/43JiE6CxY7nRwFBAoh6ePOX5usLUIHS0XegPlYYr1vrX9qAMh7qyj6IQHObIqTVdxVjP3Uw+CZDv2DwXTTJp7Dqg3r+2GrnTj6WS0dlz17VnH58MxFzONBv40vJOBVmUYG42UwjEKeWfvfKA/9f5OQYrrAyp1vIy7xyxzf58HPtyEx+5VYtqQXPGGnZ3NPI2kXfDx2OREBKzr6LitaxWoXZi6CQ4Xg2yi/Adv3Vbv9MppXup+h7SkwgFo6Fg4uR",
+                LavanderiaPOS.Core.LlaveNube.ModuloFabricante,
                 "AQAB", "lavanderia-access-20261112");
             // The bound account is read through a delegate, so it follows later changes to Nube.
             CuentaNube = new OwnerAccountSession(session, () => Nube.BoundAccount, null);

@@ -2,7 +2,7 @@
 //   {"Version":"1.2.0","Sha256":"<SHA-256 del instalador en hexadecimal>","Signature":"<base64>"}
 // El instalador es LavanderiaPOS-Setup-<Version>.exe. Signature es la firma RSA PKCS#1 v1.5 con SHA-256 del texto
 // UTF-8 "<Version>\n<Sha256>", hecha por el servidor del fabricante. Se comprueba con la llave que el programa trae
-// (módulo de abajo, exponente AQAB) o, para correr contra el servidor sustituto, con la llave pública (XML
+// (LlaveNube.ModuloFabricante, exponente AQAB) o, para correr contra el servidor sustituto, con la llave pública (XML
 // <RSAKeyValue>) del archivo que nombra LAVANDERIAPOS_NUBE_LLAVE.
 using System;
 using System.IO;
@@ -23,8 +23,6 @@ namespace LavanderiaPOS.Updates
     /// <summary>Comprobaciones que hacen el programa y el actualizador antes de instalar una versión.</summary>
     public static class UpdateTrust
     {
-        const string Modulo = "nRPMukh6YkiLD+OpEokAOVju9oUswUadHf/dgEGW4bvyuvdjvXdrHZp2xet1xUmYayqu8a9pRDEZjqFTUKoe53KWDmZDaHcPPWI0SDtqdj2fwIsnKV3JMhqTUFkGAoWau2jaTvpetmzKH7t5NPb2LOgJAmrbuvrav/OjvNv9VETTTcPUPiPSqwGNK5E4pvDQo8uut1V/MyUSN+DPPEwTUIx28slXDjsruUQaMFrgAtewXrYT4qTRjLGrRWPspgXQ/43JiE6CxY7nRwFBAoh6ePOX5usLUIHS0XegPlYYr1vrX9qAMh7qyj6IQHObIqTVdxVjP3Uw+CZDv2DwXTTJp7Dqg3r+2GrnTj6WS0dlz17VnH58MxFzONBv40vJOBVmUYG42UwjEKeWfvfKA/9f5OQYrrAyp1vIy7xyxzf58HPtyEx+5VYtqQXPGGnZ3NPI2kXfDx2OREBKzr6LitaxWoXZi6CQ4Xg2yi/Adv3Vbv9MppXup+h7SkwgFo6Fg4uR";
-
         /// <summary>El manifiesto de release.json; lanza si no trae la firma del fabricante.</summary>
         public static UpdateManifest Verify(byte[] releaseJson)
         {
@@ -41,7 +39,7 @@ namespace LavanderiaPOS.Updates
             bool firmado;
             try
             {
-                using (var rsa = LavanderiaPOS.Core.LlaveNube.Crear(Modulo, "AQAB"))
+                using (var rsa = LavanderiaPOS.Core.LlaveNube.Crear(LavanderiaPOS.Core.LlaveNube.ModuloFabricante, "AQAB"))
                 {
                     firmado = manifest?.Version != null && manifest.Sha256 != null && manifest.Signature != null &&
                         rsa.VerifyData(Encoding.UTF8.GetBytes(manifest.Version + "\n" + manifest.Sha256), Convert.FromBase64String(manifest.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
