@@ -42,7 +42,7 @@ namespace LavanderiaPOS.Services
                     var bound = boundAccount();
                     if (!string.IsNullOrEmpty(bound) && bound != owner.AccountId) return null;
                 }
-                return owner;
+                return Copia(owner);
             }
         }
 
@@ -53,11 +53,15 @@ namespace LavanderiaPOS.Services
         {
             lock (gate)
             {
-                this.owner = owner;
+                this.owner = Copia(owner);
                 this.mask = mask;
                 until = DateTime.UtcNow + lifetime;
             }
         }
+
+        /// <summary>Each caller gets its own copy: the first commit's callers clear the token of the owner they were given.</summary>
+        static CloudReply Copia(CloudReply o) => new CloudReply { Token = o.Token, AccountId = o.AccountId, Email = o.Email, State = o.State, OperationId = o.OperationId, Message = o.Message,
+            DeviceToken = o.DeviceToken, DeviceId = o.DeviceId, BackupId = o.BackupId, Branch = o.Branch, Branches = o.Branches, Backups = o.Backups };
 
         public void Clear()
         {

@@ -172,8 +172,7 @@ namespace LavanderiaPOS.Data.Repositories
                     "SELECT COALESCE(SUM(monto),0) FROM abonos WHERE apertura_caja_id=@a AND metodo_pago='Tarjeta'",
                     P("@a", aperturaId));
 
-                // Card abonos (tarAbono2) are included both in VentasTarjeta and in Abonos.
-                c.VentasTarjeta = tarPago + tarAbono2;
+                c.VentasTarjeta = tarPago;
                 c.Abonos        = efAbono + tarAbono2;
                 c.AbonosEfectivo = efAbono;
                 c.AbonosTarjeta  = tarAbono2;

@@ -567,6 +567,14 @@ namespace LavanderiaPOS.Data.Repositories
             using (var conn = Open())
             using (var tx = conn.BeginTransaction())
             {
+                object anterior;
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.Transaction = tx;
+                    cmd.CommandText = "SELECT estatus FROM ordenes WHERE id=@id";
+                    cmd.Parameters.Add(P("@id", ordenId));
+                    anterior = cmd.ExecuteScalar();
+                }
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.Transaction = tx;
@@ -583,12 +591,11 @@ namespace LavanderiaPOS.Data.Repositories
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.Transaction = tx;
-                    // The previous status is stored as NULL here, and Historial reads that back as
-                    // a null EstatusAnterior.
                     cmd.CommandText = @"INSERT INTO historial_estatus_orden
                         (orden_id, estatus_anterior, estatus_nuevo, usuario_id, fecha)
-                        VALUES (@oid, NULL, 'Entregado', @uid, @fecha)";
+                        VALUES (@oid, @ant, 'Entregado', @uid, @fecha)";
                     cmd.Parameters.Add(P("@oid", ordenId));
+                    cmd.Parameters.Add(P("@ant", anterior));
                     cmd.Parameters.Add(P("@uid", usuarioId));
                     cmd.Parameters.Add(P("@fecha", ToDb(fecha)));
                     cmd.ExecuteNonQuery();

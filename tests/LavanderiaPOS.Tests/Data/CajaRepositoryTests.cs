@@ -36,7 +36,7 @@ namespace LavanderiaPOS.Tests.Data
 
                 var c = caja.CalcularArqueo(ap);
                 Assert.Equal(100m, c.VentasEfectivo);
-                Assert.Equal(90m, c.VentasTarjeta);      // 50 de pago + 40 de abono
+                Assert.Equal(50m, c.VentasTarjeta);      // el abono con tarjeta va sólo en Abonos
                 Assert.Equal(340m, c.Abonos);
                 Assert.Equal(180m, c.VentasCredito);
                 Assert.Equal(20m, c.Descuentos);

@@ -68,7 +68,7 @@ namespace LavanderiaPOS.Tests.Data
                 Assert.Equal(3, h.Count);
                 Assert.Contains(h, x => x.EstatusAnterior == null && x.EstatusNuevo == EstatusOrden.Recibido);
                 Assert.Contains(h, x => x.EstatusAnterior == EstatusOrden.Recibido && x.EstatusNuevo == EstatusOrden.Lavado);
-                Assert.Contains(h, x => x.EstatusNuevo == EstatusOrden.Entregado && x.UsuarioNombre == "Cajera");
+                Assert.Contains(h, x => x.EstatusAnterior == EstatusOrden.Lavado && x.EstatusNuevo == EstatusOrden.Entregado && x.UsuarioNombre == "Cajera");
             }
         }
 

@@ -74,18 +74,25 @@ namespace LavanderiaPOS.Tests.Nube
         {
             using (var e = new Equipo())
             {
+                // Un solo inicio de sesión, como CloudBackupForm: lo recuerda y quien lo pidió borra su token al terminar.
                 var dueno = await CentroConDosCopias(e);
-                var historial = await e.App.Nube.RemoteHistory(dueno);
+                e.App.CuentaNube.Remember(dueno);
+                dueno.Token = null;
+                // Como CloudStatusForm: consultar y después descargar, cada paso con el dueño recordado y borrando su token.
+                var consulta = e.App.CuentaNube.Current();
+                var historial = await e.App.Nube.RemoteHistory(consulta);
+                consulta.Token = null;
                 Assert.Equal(2, historial.Count);
                 Assert.True(string.CompareOrdinal(historial[0].CreatedUtc, historial[1].CreatedUtc) > 0);
 
-                // Como CloudStatusForm: no escribe sobre un archivo que ya existe.
+                // No escribe sobre un archivo que ya existe.
+                var descarga = e.App.CuentaNube.Current();
                 string destino = Path.Combine(e.Carpeta, "descarga.zip");
                 File.WriteAllText(destino, "otro archivo");
-                await Assert.ThrowsAsync<IOException>(() => new CloudBackupClient().Download(historial[1], dueno.Token, destino));
+                await Assert.ThrowsAsync<IOException>(() => new CloudBackupClient().Download(historial[1], descarga.Token, destino));
                 Assert.Equal("otro archivo", File.ReadAllText(destino));
                 File.Delete(destino);
-                await new CloudBackupClient().Download(historial[1], dueno.Token, destino);
+                await new CloudBackupClient().Download(historial[1], descarga.Token, destino);
                 var manifiesto = BackupArchive.Validate(destino, Path.Combine(e.Carpeta, "copia"));
                 Assert.Equal(e.App.Nube.State().Branch.Id, manifiesto.BranchId);
                 using (var c = e.App.Factory.OpenConnectionTo(Path.Combine(e.Carpeta, "copia", "lavanderia.db")))
