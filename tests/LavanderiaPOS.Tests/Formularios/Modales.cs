@@ -89,11 +89,19 @@ namespace LavanderiaPOS.Tests.Formularios
 
         public static List<DataGridViewRow> Filas(Control v) => Pantalla.Controles(v).OfType<DataGridView>().First().Rows.Cast<DataGridViewRow>().ToList();
 
-        /// <summary>En el diálogo de archivo de Mono (abrir o guardar): escribe la ruta como nombre de archivo y acepta.</summary>
+        /// <summary>
+        /// En el diálogo de archivo de Mono (abrir o guardar): abre la carpeta de la ruta, escribe la ruta en la caja del
+        /// nombre de archivo y acepta. Mono rechaza el nombre si no existe la carpeta que muestra el diálogo, y con lo que
+        /// recuerda en ~/.mono/mwf_config puede mostrar ~/Desktop, que aquí no existe.
+        /// </summary>
         public static void ElegirArchivo(Form dialogo, string ruta)
         {
-            Pantalla.Controles(dialogo).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && !c.Text.Contains("*")).Text = ruta;
-            Pantalla.Controles(dialogo).OfType<Button>().First(b => b.Text.Replace("&", "") == "Save" || b.Text.Replace("&", "") == "Open").PerformClick();
+            const BindingFlags privado = BindingFlags.NonPublic | BindingFlags.Instance;
+            var archivo = dialogo.GetType().GetField("owner", privado).GetValue(dialogo);
+            var vista = typeof(FileDialog).GetField("mwfFileView", privado).GetValue(archivo);
+            vista.GetType().GetMethod("ChangeDirectory", new[] { typeof(object), typeof(string) }).Invoke(vista, new object[] { null, System.IO.Path.GetDirectoryName(ruta) });
+            ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", privado).GetValue(archivo)).Text = ruta;
+            ((Button)typeof(FileDialog).GetField("openSaveButton", privado).GetValue(archivo)).PerformClick();
         }
     }
 }
