@@ -85,9 +85,9 @@ namespace LavanderiaPOS.Services
                     if (!response.IsSuccessStatusCode)
                     {
                         string message = null;
-                        // The server's Message is used when the body is a JSON object. Only
-                        // ArgumentException from parsing is ignored.
-                        try { object m; if (Json().Deserialize<Dictionary<string, object>>(json).TryGetValue("Message", out m)) message = Convert.ToString(m); } catch (ArgumentException) { }
+                        // The server's Message is used when the body is a JSON object; an empty
+                        // body deserializes to null. Only ArgumentException from parsing is ignored.
+                        try { object m; var cuerpo = Json().Deserialize<Dictionary<string, object>>(json); if (cuerpo != null && cuerpo.TryGetValue("Message", out m)) message = Convert.ToString(m); } catch (ArgumentException) { }
                         throw new CloudRequestException((int)response.StatusCode, message ?? "No se pudo consultar el inventario de nube. La operación local continúa disponible.");
                     }
                     return json;

@@ -19,7 +19,7 @@ namespace LavanderiaPOS.Services
         private readonly SqliteConnectionFactory factory; private readonly string data, version;
         private readonly string statePath; private readonly bool primary; private readonly CloudBackupClient remote;
         /// <summary>
-        /// gate lets only one Link or Tick run at a time. retryAfter delays automatic ticks after a
+        /// gate lets only one Link, Tick or deletion's state change run at a time. retryAfter delays automatic ticks after a
         /// failure; forced ticks ignore it.
         /// </summary>
         private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1); private DateTime retryAfter = DateTime.MinValue;
@@ -466,10 +466,17 @@ namespace LavanderiaPOS.Services
             var reply = await remote.Request("backups/" + backup.Id, account.Token, null, "DELETE").ConfigureAwait(false);
             if (reply.State != "deleted") throw new InvalidOperationException("La nube no confirmó la eliminación. Actualiza la lista antes de continuar.");
             // If the deleted copy was the last confirmed one, the cloud fields are cleared. Status
-            // then stops showing it, and Tick builds a fresh copy to upload.
-            if (state.LastBackupId == backup.Id)
-            { state.LastBackupId = null; state.LastCloudSha256 = null; state.LastCloudUtc = null; state.LastCloud = null; SaveDevice(state); Progress("Copia eliminada · falta confirmar un respaldo actual", 0, false); }
-            else Notify();
+            // then stops showing it, and Tick builds a fresh copy to upload. The state is read
+            // again under the gate, so a running Tick and this change don't overwrite each other.
+            await gate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                state = State();
+                if (state?.LastBackupId == backup.Id)
+                { state.LastBackupId = null; state.LastCloudSha256 = null; state.LastCloudUtc = null; state.LastCloud = null; SaveDevice(state); Progress("Copia eliminada · falta confirmar un respaldo actual", 0, false); }
+                else Notify();
+            }
+            finally { gate.Release(); }
         }
         public bool IsPrimary => primary;
         /// <summary>Local folder used for all complete `.zip` packages.</summary>

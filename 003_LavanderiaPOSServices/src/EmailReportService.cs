@@ -454,9 +454,9 @@ namespace LavanderiaPOS.Services
                 new { sid, from = f, until = u }, tx))
             {
                 decimal amount = Convert.ToDecimal(row.total); string method = (string)row.metodo_pago;
-                // Only "Efectivo" and "Tarjeta" are added to the box totals; amounts for any other
-                // method are not counted in either.
-                if (method == "Efectivo") box.Cash = amount; else if (method == "Tarjeta") box.Card = amount;
+                // "Efectivo", "Tarjeta" and "Transferencia" each go to their own box total; amounts
+                // for any other method are not counted.
+                if (method == "Efectivo") box.Cash = amount; else if (method == "Tarjeta") box.Card = amount; else if (method == "Transferencia") box.Transfer = amount;
             }
             box.Entries = c.ExecuteScalar<decimal>("SELECT COALESCE(SUM(monto),0) FROM caja_movimientos WHERE apertura_id=@sid AND tipo='ingreso' AND fecha>=@from AND fecha<@until", new { sid, from = f, until = u }, tx);
             box.Withdrawals = c.ExecuteScalar<decimal>("SELECT COALESCE(SUM(monto),0) FROM caja_movimientos WHERE apertura_id=@sid AND tipo='egreso' AND fecha>=@from AND fecha<@until", new { sid, from = f, until = u }, tx);

@@ -363,12 +363,12 @@ namespace LavanderiaPOS.UI.Forms
 
         /// <summary>
         /// A call that arrives while busy returns at once, so a second click is discarded rather
-        /// than queued. InvalidOperationException and ArgumentException messages are shown as
+        /// than queued, and a switch toggled meanwhile goes back to its stored state. InvalidOperationException and ArgumentException messages are shown as
         /// written; any other failure gets generic text.
         /// </summary>
         private async Task Run(Func<Task> work)
         {
-            if (busy) return;
+            if (busy) { RefreshState(); return; }
             busy = true;
             try { notice.Text = "Procesando…"; await work(); notice.Text = "Operación terminada. Consulta el estado de cada servicio."; }
             catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException) { notice.Text = ex.Message; }

@@ -267,6 +267,9 @@ namespace LavanderiaPOS.UI.Forms
                 // explicitly.
                 account?.Dispose();
                 account = null;
+                // So may the reusable inputs of the steps not shown.
+                foreach (var c in new Control[]{nombre,usuario,clave,confirmar,negocio,direccion,telefono,logoPath,printer,paper})
+                    c.Dispose();
             }
             base.Dispose(disposing);
         }

@@ -62,7 +62,7 @@ public class CategoriasForm : AppForm
         };
         pie.Controls.Add(Btn("Nueva categoría", Theme.Verde, Theme.VerdeHover, (_, _) => Editar(null)));
         // With no current row, Seleccion returns null, so this opens the dialog in create mode.
-        pie.Controls.Add(Btn("Editar", Theme.Primario, Theme.PrimarioOsc, (_, _) => Editar(Seleccion())));
+        pie.Controls.Add(Btn("Editar", Theme.Primario, Theme.PrimarioOsc, (_, _) => { var c = Seleccion(); if (c != null) Editar(c); }));
         pie.Controls.Add(Btn("Cerrar", Theme.Secundario, Color.FromArgb(96, 125, 139), (_, _) => Close()));
         Controls.Add(pie);
 
@@ -105,7 +105,8 @@ public class CategoriasForm : AppForm
 
     private void Editar(Categoria? c)
     {
-        using var f = new CategoriaEditForm(_app, c);
+        // The editor gets the stored category, so a failed save leaves the row's object as it was.
+        using var f = new CategoriaEditForm(_app, c == null ? null : _app.CatalogoSrv.ObtenerCategoria(c.Id));
         // The list reloads only after a successful save; cancelling leaves it as is.
         if (f.ShowDialog(this) == DialogResult.OK)
         {

@@ -70,7 +70,7 @@ namespace LavanderiaPOS.UI.Forms
             if (_modoSeleccion)
                 pie.Controls.Add(Btn("Seleccionar", Theme.Verde, Theme.VerdeHover, (s, e) => AccionPrincipal()));
             pie.Controls.Add(Btn("Nuevo", Theme.Verde, Theme.VerdeHover, (s, e) => Editar(null)));
-            pie.Controls.Add(Btn("Editar", Theme.Primario, Theme.PrimarioOsc, (s, e) => Editar(Seleccion())));
+            pie.Controls.Add(Btn("Editar", Theme.Primario, Theme.PrimarioOsc, (s, e) => { var c = Seleccion(); if (c != null) Editar(c); }));
             pie.Controls.Add(Btn("Cerrar", Theme.Secundario, Color.FromArgb(96, 125, 139), (s, e) => Close()));
             Controls.Add(pie);
             // Docking runs from the back of the z-order, so sending barra and then header to the
@@ -128,7 +128,8 @@ namespace LavanderiaPOS.UI.Forms
         {
             // A null customer opens the dialog as a new one, which includes Editar with no row
             // selected. The grid reloads only on OK.
-            using (var f = new ClienteEditForm(_app, c))
+            // The editor gets the stored customer, so a failed save leaves the row's object as it was.
+            using (var f = new ClienteEditForm(_app, c == null ? null : _app.ClienteSrv.Obtener(c.Id)))
                 if (f.ShowDialog(this) == DialogResult.OK) Cargar();
         }
     }

@@ -133,7 +133,7 @@ public sealed class CloudRecoveryForm : AppForm
         // branch cannot be installed under another.
         if (owner is null || backup.BranchId != branch.Id || backup.DatabaseId != branch.DatabaseId) throw new ArgumentException("Selecciona una copia de la sucursal elegida.");
         if (!CanRestore(destination)) throw new InvalidOperationException("Esta carpeta ya contiene datos o configuración. La recuperación necesita una instalación nueva y vacía.");
-        if (MessageBox.Show(this, "Se recuperará sólo " + branch.Business + " · " + branch.Name + ".\n\nEsta computadora será su nueva principal. La anterior necesitará autorización para volver a respaldar y enviar informes. ¿Continuar?", "Recuperar sucursal", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+        if (MessageBox.Show(this, "Se recuperará sólo " + branch.Business + " · " + branch.Name + ".\n\nEsta computadora será su nueva principal. La anterior necesitará autorización para volver a respaldar y enviar informes. ¿Continuar?", "Recuperar sucursal", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) { message.Text = "Recuperación cancelada. No se recuperó ni cambió ningún dato."; return; }
         var parent = Path.GetDirectoryName(destination)!;
         Directory.CreateDirectory(parent);
         // A new GUID per attempt keeps a retry from reusing a leftover staging folder or zip. Both

@@ -207,7 +207,7 @@ public class CorteCajaForm : ModalForm
             MessageBox.Show(
                 "Caja cerrada. Diferencia: " + corte.Diferencia.ToString("$0.00"),
                 "Corte realizado", MessageBoxButtons.OK,
-                corte.Diferencia == 0 ? MessageBoxIcon.Asterisk : MessageBoxIcon.Information);
+                corte.Diferencia == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
             DialogResult = DialogResult.OK;
             Close();
         }

@@ -69,8 +69,10 @@ public sealed class EmailReportsForm : ModalForm
         send.Click += async (_, _) => await Run(async () =>
         {
             // Cleared before the call so that a failed Begin leaves no stale request, and
-            // SetButtons then keeps the confirm button disabled.
+            // SetButtons then keeps the confirm button disabled. The fields a previous code
+            // locked are unlocked with it, so they can be corrected.
             request = null;
+            business.ReadOnly = branch.ReadOnly = email.ReadOnly = false;
             var response = await app.Informes.Begin(business.Text, branch.Text, email.Text);
             request = response.RequestId;
             // Locked so that the business, branch and email cannot change between sending the code

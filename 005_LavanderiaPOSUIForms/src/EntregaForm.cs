@@ -188,6 +188,8 @@ namespace LavanderiaPOS.UI.Forms
             // Each newly shown order starts scrolled to the top.
             _infoPanel.AutoScrollPosition = new Point(0, 0);   // la orden nueva empieza arriba
 
+            // Each order starts unauthorized, so a tick for the previous one doesn't carry over.
+            _chkAutorizar.Checked = false;
             // A delivered order shows no amount to collect and cannot be delivered again.
             if (o.Entregada) { _info.Text += "\n\n** ORDEN YA ENTREGADA **"; _txtCobro.Text = "0.00"; _chkAutorizar.Visible = false; _btnEntregar.Enabled = false; return; }
             _txtCobro.Text = o.Saldo.ToString("0.00");

@@ -19,6 +19,7 @@ namespace LavanderiaPOS.UI.Forms
         private DataGridView _grid;
         private Label _info;
         private FlatActionButton _btnMarcadas, _btnTodo, _btnCancelar;
+        private ContextMenuStrip _menuCarta;
         /// <summary>
         /// Set after any successful entry or cancellation so the caller can tell the batch changed.
         /// </summary>
@@ -278,9 +279,10 @@ namespace LavanderiaPOS.UI.Forms
 
         private void HojaCarta(object sender, EventArgs e)
         {
-            // The menu is rebuilt on each click, and the business settings are read once when it
-            // opens.
-            ContextMenuStrip menu = new ContextMenuStrip();
+            // The menu is rebuilt on each click, replacing the previous one, and the business
+            // settings are read once when it opens.
+            _menuCarta?.Dispose();
+            ContextMenuStrip menu = _menuCarta = new ContextMenuStrip();
             ConfiguracionNegocio neg = _app.ConfiguracionSrv.ObtenerNegocio();
             menu.Items.Add("Imprimir hoja carta...", null, (s, a) => RelacionCartaPrinter.Imprimir(this, _envio, neg));
             menu.Items.Add("Guardar como PDF...", null, (s, a) => RelacionCartaPrinter.ExportarPdf(this, _envio, neg));

@@ -229,7 +229,7 @@ namespace LavanderiaPOS.UI.Forms
             FlowLayoutPanel bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 64,
                 BackColor = Color.FromArgb(236, 239, 241), Padding = new Padding(10), WrapContents = false };
             bar.Controls.Add(Btn("Nuevo", Theme.Verde, Theme.VerdeHover, (s, e) => Editar(null)));
-            bar.Controls.Add(Btn("Editar", Theme.Primario, Theme.PrimarioOsc, (s, e) => Editar(Seleccion())));
+            bar.Controls.Add(Btn("Editar", Theme.Primario, Theme.PrimarioOsc, (s, e) => { var p = Seleccion(); if (p != null) Editar(p); }));
             bar.Controls.Add(Btn("Categorías", Theme.Secundario, Color.FromArgb(96, 125, 139), (s, e) => GestionarCategorias()));
             bar.Controls.Add(Btn("Cerrar", Theme.Secundario, Color.FromArgb(96, 125, 139), (s, e) => Close()));
             Controls.Add(bar);

@@ -57,7 +57,7 @@ namespace LavanderiaPOS.UI.Forms
             footer.Controls.Add(Btn("Nuevo", Theme.Verde, Theme.VerdeHover, (s, e) => Editar(null)));
             // With no current row, Seleccion returns null and this opens the editor as a new
             // supplier.
-            footer.Controls.Add(Btn("Editar", Theme.Primario, Theme.PrimarioOsc, (s, e) => Editar(Seleccion())));
+            footer.Controls.Add(Btn("Editar", Theme.Primario, Theme.PrimarioOsc, (s, e) => { var p = Seleccion(); if (p != null) Editar(p); }));
             footer.Controls.Add(Btn("Cerrar", Theme.Secundario, Color.FromArgb(96, 125, 139), (s, e) => Close()));
             Controls.Add(footer);
             // Docking runs from the back of the z-order forward, so sending the header back lets
@@ -99,7 +99,8 @@ namespace LavanderiaPOS.UI.Forms
 
         private void Editar(Proveedor p)
         {
-            using (var f = new ProveedorEditForm(_app, p))
+            // The editor gets the stored supplier, so a failed save leaves the row's object as it was.
+            using (var f = new ProveedorEditForm(_app, p == null ? null : _app.ProveedorSrv.Obtener(p.Id)))
                 if (f.ShowDialog(this) == DialogResult.OK) Cargar();
         }
     }

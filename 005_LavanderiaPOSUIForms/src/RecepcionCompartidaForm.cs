@@ -70,6 +70,9 @@ namespace LavanderiaPOS.UI.Forms
             pending.Controls.AddRange(new Control[] { Etiqueta("Pendientes"), _pendientes });
             source.Controls.AddRange(new Control[] { open, pending });
             _proveedores.DisplayMember = "Nombre";
+            // Its own binding context binds the list now, so placing the combo in the form later
+            // doesn't move it to the first supplier.
+            _proveedores.BindingContext = new BindingContext();
             _proveedores.DataSource = Leer("reception-suppliers").ReceptionSuppliers;
             // No supplier is preselected. Abrir then throws until one is chosen, and Proteger
             // shows that message.

@@ -166,7 +166,7 @@ namespace LavanderiaPOS.UI.Forms
             // top with fresh button states.
             _catalogo.SuspendLayout();
             _catalogo.AutoScrollPosition = Point.Empty;
-            _catalogo.Controls.Clear();
+            while (_catalogo.Controls.Count > 0) _catalogo.Controls[0].Dispose();
             foreach (var c in cats)
             {
                 var color = ParseColor(c.Color);
@@ -190,7 +190,7 @@ namespace LavanderiaPOS.UI.Forms
             _lblCatalogo.Text = categoriaNombre;
             _catalogo.SuspendLayout();
             _catalogo.AutoScrollPosition = Point.Empty;
-            _catalogo.Controls.Clear();
+            while (_catalogo.Controls.Count > 0) _catalogo.Controls[0].Dispose();
             foreach (var s in servs)
             {
                 var t = new CatalogTile { Relleno = false, Color = color, Titulo = s.Nombre, Precio = s.Precio.ToString("$0.00") };

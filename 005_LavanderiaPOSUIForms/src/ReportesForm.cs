@@ -665,8 +665,8 @@ namespace LavanderiaPOS.UI.Forms
                 // Headers are always left-aligned, and only data cells of numeric types are
                 // right-aligned.
                 bool derecha = !head && (col.Tipo == ColTipo.Moneda || col.Tipo == ColTipo.Numero || col.Tipo == ColTipo.Porcenta);
-                var sf = new StringFormat { Alignment = derecha ? StringAlignment.Far : StringAlignment.Near, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
-                g.DrawString(textos[i] ?? "", font, Brushes.Black, new RectangleF(x + 2, y, _printAnchos[i] - 4, h), sf);
+                using (var sf = new StringFormat { Alignment = derecha ? StringAlignment.Far : StringAlignment.Near, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
+                    g.DrawString(textos[i] ?? "", font, Brushes.Black, new RectangleF(x + 2, y, _printAnchos[i] - 4, h), sf);
                 x += _printAnchos[i];
             }
             y += h;

@@ -65,6 +65,7 @@ namespace LavanderiaPOS.UI.Forms
             _lblServidor.Location = new Point(310, 345); _lblServidor.Visible = false;
             _txtServidor = Theme.TextBox(220);
             _txtServidor.Location = new Point(310, 368); _txtServidor.Visible = false;
+            _txtServidor.Text = Resultado.ServidorManual;
             Controls.Add(_lblServidor); Controls.Add(_txtServidor);
             // Added after the Terminal panel they overlap, so they are brought in front of it.
             _lblServidor.BringToFront(); _txtServidor.BringToFront();

@@ -59,7 +59,7 @@ namespace LavanderiaPOS.UI.Forms
 
             var pBtns = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 64, BackColor = Color.FromArgb(236, 239, 241), Padding = new Padding(10), WrapContents = false };
             pBtns.Controls.Add(Btn("Nuevo", Theme.Verde, Theme.VerdeHover, (s, e) => Editar(null)));
-            pBtns.Controls.Add(Btn("Editar", Theme.Primario, Theme.PrimarioOsc, (s, e) => Editar(Seleccion())));
+            pBtns.Controls.Add(Btn("Editar", Theme.Primario, Theme.PrimarioOsc, (s, e) => { var u = Seleccion(); if (u != null) Editar(u); }));
             _btnEstado = Btn("Desactivar", Theme.Secundario, Color.FromArgb(96, 125, 139), (s, e) => CambiarEstado());
             pBtns.Controls.Add(_btnEstado);
             pBtns.Controls.Add(Btn("Cerrar", Theme.Secundario, Color.FromArgb(96, 125, 139), (s, e) => Close()));

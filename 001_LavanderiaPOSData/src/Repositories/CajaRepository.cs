@@ -197,11 +197,12 @@ namespace LavanderiaPOS.Data.Repositories
                     "SELECT COALESCE(SUM(monto),0) FROM caja_movimientos WHERE apertura_id=@a AND tipo='ingreso'",
                     P("@a", aperturaId));
 
-                // Cortesías que cayeron en este turno.
+                // Cortesías que cayeron en este turno (hasta su corte, si ya se cerró).
                 c.Cortesias = Escalar(conn,
                     @"SELECT COALESCE(SUM(monto),0) FROM cortesias
                       WHERE apertura_caja_id=@a
-                         OR (apertura_caja_id IS NULL AND fecha>=@f)",
+                         OR (apertura_caja_id IS NULL AND fecha>=@f
+                             AND fecha<=COALESCE((SELECT MAX(fecha_cierre) FROM caja_cortes WHERE apertura_id=@a), fecha))",
                     P("@a", aperturaId), P("@f", ToDb(ap.FechaApertura)));
 
                 // El cobro a crédito no mete efectivo a la caja. El abono en efectivo SÍ.

@@ -78,21 +78,24 @@ namespace LavanderiaPOS.Data.Repositories
 
         /// <summary>
         /// Turns a target count into a delta: stock 12 with target 9 logs an "ajuste" of -3 with no
-        /// referencia. The current stock is read on its own connection before the transaction
-        /// opens.
+        /// referencia. The current stock is read in the same transaction as the adjustment.
         /// </summary>
         public decimal AjustarExistencia(int servicioId, decimal nuevaExistencia, string motivo, int? usuarioId)
         {
             decimal actual;
             using (var conn = Open())
+            using (var tx = conn.BeginTransaction())
             using (var c = conn.CreateCommand())
             {
+                c.Transaction = tx;
                 c.CommandText = "SELECT stock FROM servicios WHERE id=@id";
                 c.Parameters.Add(P("@id", servicioId));
                 var obj = c.ExecuteScalar();
                 actual = obj == null || obj == DBNull.Value ? 0 : Convert.ToDecimal(obj);
+                var nueva = AplicarMovimiento(conn, tx, servicioId, "ajuste", nuevaExistencia - actual, motivo, null, usuarioId);
+                tx.Commit();
+                return nueva;
             }
-            return AplicarMovimiento(servicioId, "ajuste", nuevaExistencia - actual, motivo, null, usuarioId);
         }
 
         /// <summary>

@@ -10,9 +10,10 @@ namespace LavanderiaPOS.Services.Red
     /// <summary>
     /// Cliente multicaja. Descubre el servidor (UDP broadcast al puerto 8734, o IP
     /// manual), abre UNA conexión TCP persistente y, a través de ella, ejecuta cada
-    /// llamada a una interfaz de repositorio. Si la conexión se pierde la reabre y
-    /// reintenta; si el servidor procesó y respondió con error, la excepción se
-    /// relanza tal cual.
+    /// llamada a una interfaz de repositorio. Si la conexión se perdió antes de enviar
+    /// la petición la reabre y reintenta; ya enviada no la repite, porque el servidor
+    /// pudo haberla ejecutado. Si el servidor procesó y respondió con error, la
+    /// excepción se relanza tal cual.
     /// </summary>
     public class RemoteInvoker : IDisposable
     {
@@ -123,18 +124,23 @@ namespace LavanderiaPOS.Services.Red
             {
                 for (int intento = 0; intento < 2; intento++)
                 {
+                    bool enviado = false;
                     try
                     {
-                        if (_cliente == null || !_cliente.Connected) { Cerrar(); Conectar(); }
+                        // Una conexión que el servidor ya cerró se reabre antes de enviar.
+                        if (_cliente == null || !_cliente.Connected || (_cliente.Client.Poll(0, SelectMode.SelectRead) && _cliente.Available == 0)) { Cerrar(); Conectar(); }
                         Marco.Escribir(_stream, Json.Write(req));
+                        enviado = true;
                         string texto = Marco.Leer(_stream);
                         if (texto == null) throw new IOException("El servidor cerró la conexión.");
                         return Json.Read<RpcResponse>(texto);
                     }
                     catch (Exception) when (intento == 0)
                     {
-                        // Primer intento falló: conexión caída. Reabrir y reintentar una vez.
+                        // Primer intento falló: conexión caída. Reabrir y reintentar una vez,
+                        // sólo si la petición no llegó a enviarse.
                         Cerrar();
+                        if (enviado) break;
                     }
                 }
                 throw new InvalidOperationException("Se perdió la conexión con el servidor.");

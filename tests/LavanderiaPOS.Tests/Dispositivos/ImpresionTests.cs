@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
 using LavanderiaPOS.Core.Enums;
 using LavanderiaPOS.Core.Models;
 using LavanderiaPOS.Services.Tickets;
@@ -56,6 +58,22 @@ namespace LavanderiaPOS.Tests.Dispositivos
             Assert.Contains("Relación:               M-0007", textoRelacion);
             Assert.Contains("*Orden 000045 · Ana López*", textoRelacion);
             Assert.Contains("Recibe (Tintorería Norte)", textoRelacion);
+
+            // El código de barras del ticket abre y cierra con el carácter * de Code 39: angosto, ancho, angosto, angosto,
+            // ancho, angosto, ancho, angosto, angosto. "*1*" son 48 módulos: en 480 px, 10 px el angosto y 30 el ancho.
+            using (var lienzo = new Bitmap(480, 10))
+            using (var g = Graphics.FromImage(lienzo))
+            {
+                g.Clear(Color.White);
+                Code39.Dibujar(g, "1", new RectangleF(0, 0, 480, 10));
+                var elementos = new List<int> { 1 };
+                for (int x = 1; x < lienzo.Width; x++)
+                    if (lienzo.GetPixel(x, 5).R < 128 == lienzo.GetPixel(x - 1, 5).R < 128) elementos[elementos.Count - 1]++;
+                    else elementos.Add(1);
+                var patron = string.Concat(elementos.Select(ancho => ancho > 20 ? 'w' : 'n'));
+                Assert.Equal(30, patron.Length);
+                Assert.Equal(("nwnnwnwnn", "nwnnwnwnn"), (patron.Substring(0, 9), patron.Substring(20, 9)));
+            }
         }
 
         [Fact]

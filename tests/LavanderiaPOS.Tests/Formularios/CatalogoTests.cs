@@ -139,6 +139,8 @@ namespace LavanderiaPOS.Tests.Formularios
                     compra => { Elegir(compra, "Jabones del Sur"); Escribir(compra, "10", "2.5"); Pulsar(compra, "Agregar"); Aceptar(compra); },
                     recepcion =>
                     {
+                        // Ningún proveedor viene elegido de antemano.
+                        Assert.Equal(-1, Campo<ComboBox>(recepcion, "Proveedor de la factura").SelectedIndex);
                         Campo<ComboBox>(recepcion, "Proveedor de la factura").SelectedIndex = 0;
                         EscribirEn(recepcion, "Folio de factura", "F-100");
                         Pulsar(recepcion, "Abrir recepción");

@@ -2,8 +2,10 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using LavanderiaPOS.Core.Enums;
+using LavanderiaPOS.Services.Red;
 using LavanderiaPOS.Tests.Servicios;
 using LavanderiaPOS.UI.Forms;
 using Xunit;
@@ -62,6 +64,31 @@ namespace LavanderiaPOS.Tests.Formularios
                     Assert.Equal("Desactivada", Filas(usuarios).Single(r => (string)r.Cells[1].Value == "luis").Cells[3].Value);
                 }
                 Assert.Null(e.App.Sesion.IniciarSesion("luis", "1234"));
+            }
+        }
+
+        [Fact]
+        public void AlElegirDeNuevoTerminalSeConservaElServidorGuardado()
+        {
+            using (var e = new Equipo())
+            {
+                e.Entrar();
+                RedConfigStore.Guardar(new RedConfig { Modo = ModoRed.Terminal, ServidorManual = "127.0.0.1", EquipoNombre = "CAJA2" });
+                var clic = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+                using (var multicaja = new MulticajaConfigForm(e.App))
+                using (var modales = new Modales(modo =>
+                {
+                    // El primer clic en Terminal muestra el servidor; el segundo confirma.
+                    var terminal = Controles(modo).OfType<Label>().First(l => l.Text == "Terminal (caja secundaria)");
+                    clic.Invoke(terminal, new object[] { EventArgs.Empty });
+                    clic.Invoke(terminal, new object[] { EventArgs.Empty });
+                }))
+                {
+                    Mostrar(multicaja);
+                    Pulsar(multicaja, "Cambiar modo…");
+                    Assert.Null(modales.Falla);
+                }
+                Assert.Equal((ModoRed.Terminal, "127.0.0.1"), (RedConfigStore.Cargar().Modo, RedConfigStore.Cargar().ServidorManual));
             }
         }
 

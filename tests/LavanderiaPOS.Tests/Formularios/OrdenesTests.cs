@@ -1,7 +1,9 @@
 using System.Linq;
 using System.Windows.Forms;
 using LavanderiaPOS.Core.Enums;
+using LavanderiaPOS.Core.Models;
 using LavanderiaPOS.Tests.Servicios;
+using LavanderiaPOS.UI.Controls;
 using LavanderiaPOS.UI.Forms;
 using Xunit;
 using static LavanderiaPOS.Tests.Formularios.Modales;
@@ -35,7 +37,11 @@ namespace LavanderiaPOS.Tests.Formularios
                     Mostrar(registro);
                     Pulsar(registro, "Finalizar venta");
                     Pulsar(registro, "Buscar / Nuevo");
-                    foreach (var mosaico in new[] { "Lavado", "Edredón", "‹ Categorías", "Planchado", "Camisa" }) Pulsar(registro, mosaico);
+                    Pulsar(registro, "Lavado");
+                    var mosaicoEdredon = Controles(registro).OfType<CatalogTile>().Single(t => t.Titulo == "Edredón");
+                    foreach (var mosaico in new[] { "Edredón", "‹ Categorías", "Planchado", "Camisa" }) Pulsar(registro, mosaico);
+                    // Los mosaicos que se quitan al cambiar de categoría se liberan.
+                    Assert.True(mosaicoEdredon.IsDisposed);
                     Assert.Contains("TOTAL  $170.00", Textos(registro));
                     Pulsar(registro, "Finalizar venta");
                     Assert.Null(modales.Falla);
@@ -56,7 +62,9 @@ namespace LavanderiaPOS.Tests.Formularios
                 int ana = e.Cliente("Ana López");
                 e.Cliente("Beto");
                 using (var clientes = new ClientesForm(e.App))
-                using (var modales = new Modales(editar => { Escribir(editar, null, null, null, "Calle 5 #10"); Aceptar(editar); }))
+                using (var modales = new Modales(
+                    editar => { Escribir(editar, null, null, null, "Calle 5 #10"); Aceptar(editar); },
+                    sinNombre => { Escribir(sinNombre, " "); Aceptar(sinNombre); sinNombre.Close(); }))
                 {
                     Mostrar(clientes);
                     Assert.Equal(2, Filas(clientes).Count);
@@ -65,6 +73,11 @@ namespace LavanderiaPOS.Tests.Formularios
                     Pulsar(clientes, "Editar");
                     Assert.Null(modales.Falla);
                     Assert.Equal("Calle 5 #10", Filas(clientes)[0].Cells[2].Value);
+                    // Lo que no se pudo guardar y se canceló no queda en el cliente de la fila.
+                    Pulsar(clientes, "Editar");
+                    Assert.Equal("El nombre del cliente es obligatorio.", modales.Avisos.Single());
+                    Assert.Equal("Ana López", ((Cliente)Filas(clientes)[0].Tag).Nombre);
+                    Assert.Null(modales.Falla);
                 }
                 Assert.Equal(("Ana López", "Calle 5 #10"), (e.App.ClienteSrv.Obtener(ana).Nombre, e.App.ClienteSrv.Obtener(ana).Direccion));
             }

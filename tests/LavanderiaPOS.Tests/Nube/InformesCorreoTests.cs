@@ -35,6 +35,7 @@ namespace LavanderiaPOS.Tests.Nube
 
                 e.App.CajaSrv.AbrirCaja(500, "");
                 e.Orden(e.Cliente(), 120, MetodoPago.Efectivo, Equipo.Renglon(e.Servicio("Edredón", 120), 1));
+                e.Orden(e.Cliente(), 80, MetodoPago.Transferencia, Equipo.Renglon(e.Servicio("Planchado", 80), 1));
                 e.App.CajaSrv.CerrarCaja(620, "");
                 await informes.Tick(DateTime.Now);
 
@@ -43,7 +44,8 @@ namespace LavanderiaPOS.Tests.Nube
                 Assert.Equal("enviado", envio.State);
                 var texto = UltimoCorreo(correo);
                 Assert.StartsWith("Corte de caja", texto);
-                Assert.Contains("Tickets: 1   Ventas: $120.00", texto);
+                Assert.Contains("Tickets: 2   Ventas: $200.00", texto);
+                Assert.Contains("Efectivo: $120.00   Tarjeta: $0.00   Transferencia: $80.00", texto);
             }
         }
 

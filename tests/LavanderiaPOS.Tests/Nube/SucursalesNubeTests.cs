@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using LavanderiaPOS.Core.Enums;
 using LavanderiaPOS.Services;
@@ -69,7 +72,16 @@ namespace LavanderiaPOS.Tests.Nube
                 var inventario = await ServidorNubeFixture.Esperar(() => centro.App.InventarioSucursales.ConsultarAsync(dueno, idNorte));
                 Assert.Equal(new[] { ("Jabón", 12m, 5m), ("Suavizante", 3m, 4m) }, inventario.Items.Select(i => (i.Nombre, i.Existencia, i.Minimo)));
                 await Assert.ThrowsAsync<InvalidOperationException>(() => centro.App.InventarioSucursales.ConsultarAsync(dueno, "Norte"));
+                // Un error de la nube sin cuerpo llega con su estado y el aviso de siempre.
+                using (var caida = new BranchInventoryService(centro.App, new ErrorSinCuerpo()))
+                    Assert.Equal(503, (await Assert.ThrowsAsync<CloudRequestException>(() => caida.ConsultarAsync(dueno, idNorte))).StatusCode);
             }
+        }
+
+        private sealed class ErrorSinCuerpo : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage solicitud, CancellationToken cancelar)
+                => Task.FromResult(new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) { Content = new ByteArrayContent(new byte[0]) });
         }
     }
 }

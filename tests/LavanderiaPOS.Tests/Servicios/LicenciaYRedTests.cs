@@ -4,9 +4,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using LavanderiaPOS.Core.Enums;
 using LavanderiaPOS.Core.Licensing;
 using LavanderiaPOS.Core.Models;
+using LavanderiaPOS.Data.Repositories;
 using LavanderiaPOS.Services;
 using LavanderiaPOS.Services.Licensing;
 using LavanderiaPOS.Services.Red;
@@ -106,6 +109,29 @@ namespace LavanderiaPOS.Tests.Servicios
                 Environment.SetEnvironmentVariable("TZ", tz);
                 TimeZoneInfo.ClearCachedData();
             }
+        }
+
+        [Fact]
+        public void UnaPeticionYaEnviadaNoSeRepiteSiLaConexionSeCaeAntesDeLaRespuesta()
+        {
+            // Un servidor que recibe la petición y cierra sin responder, como un enlace que se cae.
+            var escucha = new TcpListener(IPAddress.Loopback, 0);
+            escucha.Start();
+            int recibidas = 0;
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    TcpClient conexion;
+                    try { conexion = escucha.AcceptTcpClient(); } catch (SocketException) { return; }
+                    using (conexion) if (Marco.Leer(conexion.GetStream()) != null) Interlocked.Increment(ref recibidas);
+                }
+            });
+            using (var invocador = new RemoteInvoker(new RedConfig { ServidorManual = "127.0.0.1", PuertoTcp = ((IPEndPoint)escucha.LocalEndpoint).Port }))
+                Assert.Throws<InvalidOperationException>(() => invocador.Invoke(typeof(IClienteRepository),
+                    typeof(IClienteRepository).GetMethod("Crear"), new object[] { new Cliente { Nombre = "Ana" } }));
+            escucha.Stop();
+            Assert.Equal(1, recibidas);
         }
     }
 }
