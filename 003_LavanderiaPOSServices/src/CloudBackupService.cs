@@ -19,8 +19,8 @@ namespace LavanderiaPOS.Services
         private readonly SqliteConnectionFactory factory; private readonly string data, version;
         private readonly string statePath; private readonly bool primary; private readonly CloudBackupClient remote;
         /// <summary>
-        /// gate lets only one Link, Tick or deletion's state change run at a time. retryAfter delays automatic ticks after a
-        /// failure; forced ticks ignore it.
+        /// gate lets only one Link, Tick or deletion's state change run at a time. retryAfter
+        /// delays automatic ticks after a failure; forced ticks ignore it.
         /// </summary>
         private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1); private DateTime retryAfter = DateTime.MinValue;
         private readonly AppServices app;

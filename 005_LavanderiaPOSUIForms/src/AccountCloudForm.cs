@@ -363,8 +363,9 @@ namespace LavanderiaPOS.UI.Forms
 
         /// <summary>
         /// A call that arrives while busy returns at once, so a second click is discarded rather
-        /// than queued, and a switch toggled meanwhile goes back to its stored state. InvalidOperationException and ArgumentException messages are shown as
-        /// written; any other failure gets generic text.
+        /// than queued, and a switch toggled meanwhile goes back to its stored state.
+        /// InvalidOperationException and ArgumentException messages are shown as written; any
+        /// other failure gets generic text.
         /// </summary>
         private async Task Run(Func<Task> work)
         {

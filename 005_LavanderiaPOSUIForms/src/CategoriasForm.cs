@@ -61,7 +61,7 @@ public class CategoriasForm : AppForm
             Padding = new Padding(10), WrapContents = false
         };
         pie.Controls.Add(Btn("Nueva categoría", Theme.Verde, Theme.VerdeHover, (_, _) => Editar(null)));
-        // With no current row, Seleccion returns null, so this opens the dialog in create mode.
+        // With no current row, Seleccion returns null and there is nothing to edit.
         pie.Controls.Add(Btn("Editar", Theme.Primario, Theme.PrimarioOsc, (_, _) => { var c = Seleccion(); if (c != null) Editar(c); }));
         pie.Controls.Add(Btn("Cerrar", Theme.Secundario, Color.FromArgb(96, 125, 139), (_, _) => Close()));
         Controls.Add(pie);

@@ -126,8 +126,7 @@ namespace LavanderiaPOS.UI.Forms
 
         private void Editar(Cliente c)
         {
-            // A null customer opens the dialog as a new one, which includes Editar with no row
-            // selected. The grid reloads only on OK.
+            // A null customer (Nuevo) opens the dialog as a new one. The grid reloads only on OK.
             // The editor gets the stored customer, so a failed save leaves the row's object as it was.
             using (var f = new ClienteEditForm(_app, c == null ? null : _app.ClienteSrv.Obtener(c.Id)))
                 if (f.ShowDialog(this) == DialogResult.OK) Cargar();

@@ -55,8 +55,7 @@ namespace LavanderiaPOS.UI.Forms
             if (_modoSeleccion)
                 footer.Controls.Add(Btn("Seleccionar", Theme.Verde, Theme.VerdeHover, (s, e) => AccionPrincipal()));
             footer.Controls.Add(Btn("Nuevo", Theme.Verde, Theme.VerdeHover, (s, e) => Editar(null)));
-            // With no current row, Seleccion returns null and this opens the editor as a new
-            // supplier.
+            // With no current row, Seleccion returns null and there is nothing to edit.
             footer.Controls.Add(Btn("Editar", Theme.Primario, Theme.PrimarioOsc, (s, e) => { var p = Seleccion(); if (p != null) Editar(p); }));
             footer.Controls.Add(Btn("Cerrar", Theme.Secundario, Color.FromArgb(96, 125, 139), (s, e) => Close()));
             Controls.Add(footer);

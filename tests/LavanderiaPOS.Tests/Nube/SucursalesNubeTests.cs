@@ -72,7 +72,7 @@ namespace LavanderiaPOS.Tests.Nube
                 var inventario = await ServidorNubeFixture.Esperar(() => centro.App.InventarioSucursales.ConsultarAsync(dueno, idNorte));
                 Assert.Equal(new[] { ("Jabón", 12m, 5m), ("Suavizante", 3m, 4m) }, inventario.Items.Select(i => (i.Nombre, i.Existencia, i.Minimo)));
                 await Assert.ThrowsAsync<InvalidOperationException>(() => centro.App.InventarioSucursales.ConsultarAsync(dueno, "Norte"));
-                // Un error de la nube sin cuerpo llega con su estado y el aviso de siempre.
+                // Un error de la nube sin cuerpo llega como CloudRequestException con su estado.
                 using (var caida = new BranchInventoryService(centro.App, new ErrorSinCuerpo()))
                     Assert.Equal(503, (await Assert.ThrowsAsync<CloudRequestException>(() => caida.ConsultarAsync(dueno, idNorte))).StatusCode);
             }
