@@ -189,11 +189,7 @@ namespace LavanderiaPOS.Services.RecepcionRed
             solicitud.Session = sesion;
             using (var cliente = new TcpClient())
             {
-                var conexion = cliente.ConnectAsync(vinculo.Host, 47847);
-                if (!((IAsyncResult)conexion).AsyncWaitHandle.WaitOne(4000)) throw new IOException("No se encuentra la caja principal. Revisa el vínculo y la conexión de red.");
-                // A refused connection or an unknown host rethrows its own network error, not an
-                // AggregateException.
-                conexion.GetAwaiter().GetResult();
+                if (!cliente.ConnectAsync(vinculo.Host, 47847).Wait(4000)) throw new IOException("No se encuentra la caja principal. Revisa el vínculo y la conexión de red.");
                 // The callback replaces normal chain validation. Only a certificate whose raw-data
                 // hash equals the pin from the pairing link is accepted, which is how the
                 // self-signed certificate passes.

@@ -41,7 +41,6 @@ namespace LavanderiaPOS.Services.Red
         readonly Dictionary<string, Type> _tiposPorNombre = new Dictionary<string, Type>();
         readonly object _lockConex = new object();
         readonly Dictionary<string, TerminalConectada> _conexiones = new Dictionary<string, TerminalConectada>();
-        readonly List<TcpClient> _clientes = new List<TcpClient>();
 
         public ServidorMulticaja(int puertoTcp, IEnumerable<KeyValuePair<Type, object>> repos)
         {
@@ -84,8 +83,6 @@ namespace LavanderiaPOS.Services.Red
             _activo = false;
             try { _listener?.Stop(); } catch { }
             try { _udp?.Close(); } catch { }
-            // Las conexiones persistentes de las terminales también se cierran.
-            lock (_lockConex) foreach (var c in _clientes) try { c.Close(); } catch { }
         }
 
         // ---------------- Descubrimiento UDP ----------------
@@ -135,7 +132,6 @@ namespace LavanderiaPOS.Services.Red
                 var ep = cliente.Client.RemoteEndPoint as IPEndPoint;
                 if (ep != null) ip = ep.Address.ToString();
                 RegistrarConexion(ip);
-                lock (_lockConex) _clientes.Add(cliente);
                 using (cliente)
                 using (NetworkStream s = cliente.GetStream())
                 {
@@ -151,7 +147,7 @@ namespace LavanderiaPOS.Services.Red
                 }
             }
             catch { /* conexión cerrada o error de red: la terminal está offline */ }
-            finally { lock (_lockConex) _clientes.Remove(cliente); QuitarConexion(ip); }
+            finally { QuitarConexion(ip); }
         }
 
         void RegistrarConexion(string ip)
