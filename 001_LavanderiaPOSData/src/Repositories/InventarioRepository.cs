@@ -82,7 +82,6 @@ namespace LavanderiaPOS.Data.Repositories
         /// </summary>
         public decimal AjustarExistencia(int servicioId, decimal nuevaExistencia, string motivo, int? usuarioId)
         {
-            decimal actual;
             using (var conn = Open())
             using (var tx = conn.BeginTransaction())
             using (var c = conn.CreateCommand())
@@ -91,7 +90,7 @@ namespace LavanderiaPOS.Data.Repositories
                 c.CommandText = "SELECT stock FROM servicios WHERE id=@id";
                 c.Parameters.Add(P("@id", servicioId));
                 var obj = c.ExecuteScalar();
-                actual = obj == null || obj == DBNull.Value ? 0 : Convert.ToDecimal(obj);
+                decimal actual = obj == null || obj == DBNull.Value ? 0 : Convert.ToDecimal(obj);
                 var nueva = AplicarMovimiento(conn, tx, servicioId, "ajuste", nuevaExistencia - actual, motivo, null, usuarioId);
                 tx.Commit();
                 return nueva;
