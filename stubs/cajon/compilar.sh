@@ -5,7 +5,7 @@
 # Usage: bash stubs/cajon/compilar.sh [folder]
 set -eu
 aqui="$(cd "$(dirname "$0")" && pwd)"
-destino="${1:-$aqui/../../005_LavanderiaPOSUIForms/bin/Debug/net48}"
+destino="${1:-$aqui/../../LavanderiaPOS/bin/Debug/net48}"
 mkdir -p "$destino"
 gcc -shared -fPIC -O2 -o "$destino/libwinspool.Drv.so" "$aqui/winspool.c"
 echo "$destino/libwinspool.Drv.so"
