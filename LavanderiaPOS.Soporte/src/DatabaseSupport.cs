@@ -29,23 +29,23 @@ namespace LavanderiaPOS.Soporte
   /// <summary>
   /// Embedded quotes are doubled, so a"b becomes "a""b" as an identifier.
   /// </summary>
-  static string Q(string name){return "\""+name.Replace("\"","\"\"")+"\"";}
+  static string QuoteIdentifier(string name){return "\""+name.Replace("\"","\"\"")+"\"";}
   /// <summary>
   /// Database NULL is turned into "", never null.
   /// </summary>
-  static string S(object value){return value==DBNull.Value?"":Convert.ToString(value,CultureInfo.InvariantCulture);}
-  static long N(object value){return Convert.ToInt64(value,CultureInfo.InvariantCulture);}
+  static string AsText(object value){return value==DBNull.Value?"":Convert.ToString(value,CultureInfo.InvariantCulture);}
+  static long AsLong(object value){return Convert.ToInt64(value,CultureInfo.InvariantCulture);}
   static string Normalized(string name){return name.Trim().Normalize(NormalizationForm.FormC).ToUpperInvariant();}
-  static HashSet<string> Tables(SQLiteConnection c){return new HashSet<string>(Rows(c,"SELECT name FROM sqlite_master WHERE type='table'").Select(r=>S(r[0])));}
+  static HashSet<string> Tables(SQLiteConnection c){return new HashSet<string>(Rows(c,"SELECT name FROM sqlite_master WHERE type='table'").Select(r=>AsText(r[0])));}
   /// <summary>
   /// Column 1 of table_info holds the column name.
   /// </summary>
-  static HashSet<string> Columns(SQLiteConnection c,string table){return new HashSet<string>(Rows(c,"PRAGMA table_info("+Q(table)+")").Select(r=>S(r[1])));}
+  static HashSet<string> Columns(SQLiteConnection c,string table){return new HashSet<string>(Rows(c,"PRAGMA table_info("+QuoteIdentifier(table)+")").Select(r=>AsText(r[1])));}
   /// <summary>
   /// These are the tables and columns the later queries depend on.
   /// </summary>
   static bool Compatible(SQLiteConnection c){var needed=new[]{"usuarios","roles","clientes","ordenes","servicios","categorias"};var tables=Tables(c);if(!needed.All(tables.Contains))return false;var cols=Columns(c,"usuarios");return new[]{"id","usuario","nombre","rol_id","activo","password_hash","salt"}.All(cols.Contains)&&new[]{"id","nombre"}.All(Columns(c,"roles").Contains);}
-  static string Integrity(SQLiteConnection c){return string.Join("; ",Rows(c,"PRAGMA integrity_check").Select(r=>S(r[0])));}
+  static string Integrity(SQLiteConnection c){return string.Join("; ",Rows(c,"PRAGMA integrity_check").Select(r=>AsText(r[0])));}
   /// <summary>
   /// The hash must decode to exactly 32 bytes and the salt to 16. Empty or non-Base64 text is
   /// invalid.
@@ -63,7 +63,7 @@ namespace LavanderiaPOS.Soporte
     if(d.Integrity!="ok"||!d.Compatible){d.Findings.Add("La integridad o el formato requieren revisión técnica. Conservar la base; el diagnóstico no repara ni modifica datos.");return d;}
     // A LEFT JOIN keeps accounts whose rol_id matches no role. The role name then comes back as
     // DBNull, becomes "", and is flagged below. Only activo = 1 counts as active.
-    foreach(var r in Rows(c,"SELECT u.id,u.usuario,u.nombre,r.nombre,u.activo,u.password_hash,u.salt FROM usuarios u LEFT JOIN roles r ON r.id=u.rol_id ORDER BY u.id"))d.Accounts.Add(new Account{Id=N(r[0]),Usuario=S(r[1]),Nombre=S(r[2]),Rol=S(r[3]),Activo=N(r[4])==1,CredencialValida=ValidCredential(S(r[5]),S(r[6]))});
+    foreach(var r in Rows(c,"SELECT u.id,u.usuario,u.nombre,r.nombre,u.activo,u.password_hash,u.salt FROM usuarios u LEFT JOIN roles r ON r.id=u.rol_id ORDER BY u.id"))d.Accounts.Add(new Account{Id=AsLong(r[0]),Usuario=AsText(r[1]),Nombre=AsText(r[2]),Rol=AsText(r[3]),Activo=AsLong(r[4])==1,CredencialValida=ValidCredential(AsText(r[5]),AsText(r[6]))});
     d.Findings.Add("Base legible y sin errores de integridad detectados. Esto no demuestra que los datos capturados sean correctos.");
     d.Findings.Add("En 1.5.1 y 1.5.2 el usuario admite variantes de mayúsculas; la contraseña sí distingue mayúsculas. Debe ingresar el USUARIO, no necesariamente el nombre completo.");
     d.Findings.Add("No hay bloqueo temporal por número de intentos en el código de 1.5.1 y 1.5.2 revisado. Una cuenta desactivada requiere intervención del administrador.");
@@ -74,14 +74,14 @@ namespace LavanderiaPOS.Soporte
     foreach(var grp in d.Accounts.GroupBy(a=>Normalized(a.Usuario)).Where(g=>g.Count()>1))d.Findings.Add("Usuarios ambiguos por mayúsculas/espacios: "+string.Join(", ",grp.Select(a=>a.Usuario))+". Usar el nombre exacto y corregirlos desde Usuarios y permisos.");
     var refs=Rows(c,"PRAGMA foreign_key_check");if(refs.Count>0)d.Findings.Add("Relaciones de datos inconsistentes: "+refs.Count+". No se reparan automáticamente.");
     // These table names are fixed, and Compatible has already confirmed that the tables exist.
-    foreach(var t in new[]{"usuarios","clientes","ordenes","categorias","servicios"})d.Counts[t]=N(Rows(c,"SELECT COUNT(*) FROM "+Q(t))[0][0]);
+    foreach(var t in new[]{"usuarios","clientes","ordenes","categorias","servicios"})d.Counts[t]=AsLong(Rows(c,"SELECT COUNT(*) FROM "+QuoteIdentifier(t))[0][0]);
     // COALESCE yields 0 when servicios has no rows. Rows with a NULL categoria_id are counted
     // together as one group.
-    if(Columns(c,"servicios").Contains("categoria_id")){var max=N(Rows(c,"SELECT COALESCE(MAX(n),0) FROM (SELECT COUNT(*) n FROM servicios GROUP BY categoria_id)")[0][0]);d.Counts["Máximo de conceptos registrados en una categoría"]=max;if(max>8)d.Findings.Add("Esta base contiene categorías con más de ocho conceptos. El conteo no permite atribuir la causa de un error anterior de captura.");}
+    if(Columns(c,"servicios").Contains("categoria_id")){var max=AsLong(Rows(c,"SELECT COALESCE(MAX(n),0) FROM (SELECT COUNT(*) n FROM servicios GROUP BY categoria_id)")[0][0]);d.Counts["Máximo de conceptos registrados en una categoría"]=max;if(max>8)d.Findings.Add("Esta base contiene categorías con más de ocho conceptos. El conteo no permite atribuir la causa de un error anterior de captura.");}
     // The event log is optional. It is read only when all of these columns exist, and it returns
     // the 100 highest ids.
     if(Tables(c).Contains("bitacora")&&new[]{"fecha","accion","entidad","entidad_id","usuario_id","id"}.All(Columns(c,"bitacora").Contains))
-      foreach(var r in Rows(c,"SELECT fecha,accion,entidad_id,usuario_id FROM bitacora WHERE entidad='usuarios' ORDER BY id DESC LIMIT 100"))d.Events.Add(S(r[0])+" | "+S(r[1])+" | Cuenta afectada ID "+S(r[2])+" | Actor ID "+S(r[3]));
+      foreach(var r in Rows(c,"SELECT fecha,accion,entidad_id,usuario_id FROM bitacora WHERE entidad='usuarios' ORDER BY id DESC LIMIT 100"))d.Events.Add(AsText(r[0])+" | "+AsText(r[1])+" | Cuenta afectada ID "+AsText(r[2])+" | Actor ID "+AsText(r[3]));
     }
    return d;
   }
