@@ -1,15 +1,15 @@
 namespace LavanderiaPOS.Core.Models
 {
     /// <summary>
-    /// Lo que vuelve a nube sobre una recepción ya transferida
-    /// (PRD-Tickets §3.4, Resolución 18). El cuerpo es el del pedido
-    /// (Resolución 16), sin el proveedor: el puerta lo completa con el
+    /// Lo que vuelve a nube sobre una recepción ya transferida.
+    /// El cuerpo es el del pedido,
+    /// sin el proveedor: el puerta lo completa con el
     /// que enlazó esta recepción.
     /// </summary>
     public sealed class OperacionRecepcion
     {
         /// <summary>El identificador que el equipo nombró a esta recepción
-        /// (su enlace, PRD-Tickets Resolución 17-bis).</summary>
+        /// (su enlace).</summary>
         public string Equipo { get; set; }
 
         /// <summary>Comprar, Cancelar o ReemplazarPreciosConfirmados.</summary>

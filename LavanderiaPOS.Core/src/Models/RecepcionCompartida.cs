@@ -1,7 +1,7 @@
 namespace LavanderiaPOS.Core.Models
 {
     /// <summary>
-    /// La recepción que lee y comparte el puerta nube (PRD-Tickets §3.4).
+    /// La recepción que lee y comparte el puerta nube.
     /// </summary>
     public sealed class RecepcionCompartida
     {

@@ -1,7 +1,7 @@
 namespace LavanderiaPOS.Core.Models
 {
     // ============================================================
-    //  Transferencias de productos entre sucursales (PRD §4.8.16)
+    //  Transferencias de productos entre sucursales
     // ============================================================
     // La fuente de verdad es el movimiento de inventario que confirma la
     // recepción: el despacho sólo aparta la mercancía, la recepción es la
@@ -11,8 +11,8 @@ namespace LavanderiaPOS.Core.Models
 
     /// <summary>
     /// Un renglón a despachar. El cliente sólo nombra el producto y el
-    /// total: por costeo saliente promedio ponderado (PRD §3.7) no existe
-    /// un costo distinto por unidad que enviarle (Resolución 16).
+    /// total: por costeo saliente promedio ponderado no existe
+    /// un costo distinto por unidad que enviarle.
     /// </summary>
     public sealed class TransferSendItem
     {
@@ -26,7 +26,7 @@ namespace LavanderiaPOS.Core.Models
 
     /// <summary>
     /// Un renglón recibido. <see cref="LineNumber"/> viene con el envío y
-    /// la sucursal no puede alterarlo (PRD §4.8.23): es lo que le dice al
+    /// la sucursal no puede alterarlo: es lo que le dice al
     /// puerta qué renglón del despacho está confirmando.
     /// </summary>
     public sealed class TransferReceiveItem
