@@ -40,9 +40,9 @@ namespace LavanderiaPOS.UI.Forms
             _grid.Columns["stock"].FillWeight = 45f;
             _grid.Columns["minimo"].FillWeight = 45f;
 
-            var toolbar = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10), BackColor = Theme.Fondo };
-            toolbar.Controls.Add(_grid);
-            Controls.Add(toolbar);
+            var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10), BackColor = Theme.Fondo };
+            body.Controls.Add(_grid);
+            Controls.Add(body);
 
             var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 70, BackColor = Color.FromArgb(236, 239, 241), Padding = new Padding(10), WrapContents = false };
             bar.Controls.Add(Btn("Nuevo producto", Theme.Verde, Theme.VerdeHover, (s, e) => NuevoProducto()));
