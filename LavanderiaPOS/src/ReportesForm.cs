@@ -595,8 +595,8 @@ namespace LavanderiaPOS.UI.Forms
             float x0 = e.MarginBounds.Left, y = e.MarginBounds.Top, ancho = e.MarginBounds.Width;
             float ybot = e.MarginBounds.Bottom;
             var rep = _actual;
-            using (var f1 = new Font("Segoe UI", 14, FontStyle.Bold))
-            using (var f10 = new Font("Segoe UI", 8.5f))
+            using (var fTitulo = new Font("Segoe UI", 14, FontStyle.Bold))
+            using (var fSubtitulo = new Font("Segoe UI", 8.5f))
             using (var fh = new Font("Segoe UI", 8.5f, FontStyle.Bold))
             using (var fd = new Font("Segoe UI", 8.5f))
             {
@@ -604,14 +604,14 @@ namespace LavanderiaPOS.UI.Forms
                 // Column headers repeat on every page.
                 if (_printRow == 0)
                 {
-                    g.DrawString(rep.Titulo, f1, Brushes.Black, x0, y);
+                    g.DrawString(rep.Titulo, fTitulo, Brushes.Black, x0, y);
                     y += 26;
                     var d = _app.ConfiguracionSrv.ObtenerNegocio();
                     g.DrawString(((_sucursal.SelectedItem as SucursalOpcion)?.Id == null
                         ? d.Nombre ?? ""
                         : ((SucursalOpcion)_sucursal.SelectedItem).Nombre)
                         + "   Periodo: " + _desde.Value.ToShortDateString() + " a " + _hasta.Value.ToShortDateString() +
-                        "   Generado: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm"), f10, Brushes.DimGray, x0, y);
+                        "   Generado: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm"), fSubtitulo, Brushes.DimGray, x0, y);
                     y += 20;
                 }
                 // Widths are computed once per job from the margin width. For example, Texto,
