@@ -168,14 +168,14 @@ namespace LavanderiaPOS.Data.Repositories
                 var efAbono = Escalar(conn,
                     "SELECT COALESCE(SUM(monto),0) FROM abonos WHERE apertura_caja_id=@a AND metodo_pago='Efectivo'",
                     P("@a", aperturaId));
-                var tarAbono2 = Escalar(conn,
+                var tarAbono = Escalar(conn,
                     "SELECT COALESCE(SUM(monto),0) FROM abonos WHERE apertura_caja_id=@a AND metodo_pago='Tarjeta'",
                     P("@a", aperturaId));
 
                 c.VentasTarjeta = tarPago;
-                c.Abonos        = efAbono + tarAbono2;
+                c.Abonos        = efAbono + tarAbono;
                 c.AbonosEfectivo = efAbono;
-                c.AbonosTarjeta  = tarAbono2;
+                c.AbonosTarjeta  = tarAbono;
 
                 // This is the unpaid saldo of this shift's orders at the moment of the query, so
                 // it changes as those orders are paid later. It adds no cash.
