@@ -191,10 +191,10 @@ namespace LavanderiaPOS.Data.Repositories
             {
                 cmd.CommandText = "SELECT valor FROM app_estado WHERE clave=@c LIMIT 1";
                 cmd.Parameters.Add(P("@c", clave));
-                var obj = cmd.ExecuteScalar();
+                var valor = cmd.ExecuteScalar();
                 // A missing key and a NULL value both read as "", so callers cannot tell an unset
                 // key from an empty one.
-                return obj == null || obj == DBNull.Value ? "" : obj.ToString();
+                return valor == null || valor == DBNull.Value ? "" : valor.ToString();
             }
         }
 

@@ -41,8 +41,8 @@ namespace LavanderiaPOS.Data.Repositories
                 c.Transaction = tx;
                 c.CommandText = "SELECT stock FROM servicios WHERE id=@id";
                 c.Parameters.Add(P("@id", servicioId));
-                var obj = c.ExecuteScalar();
-                existenciaActual = obj == null || obj == DBNull.Value ? 0 : Convert.ToDecimal(obj);
+                var stock = c.ExecuteScalar();
+                existenciaActual = stock == null || stock == DBNull.Value ? 0 : Convert.ToDecimal(stock);
             }
             // There is no lower bound: stock 2 with delta -5 stores -3.
             var nueva = existenciaActual + delta;
@@ -89,8 +89,8 @@ namespace LavanderiaPOS.Data.Repositories
                 c.Transaction = tx;
                 c.CommandText = "SELECT stock FROM servicios WHERE id=@id";
                 c.Parameters.Add(P("@id", servicioId));
-                var obj = c.ExecuteScalar();
-                decimal actual = obj == null || obj == DBNull.Value ? 0 : Convert.ToDecimal(obj);
+                var stock = c.ExecuteScalar();
+                decimal actual = stock == null || stock == DBNull.Value ? 0 : Convert.ToDecimal(stock);
                 var nueva = AplicarMovimiento(conn, tx, servicioId, "ajuste", nuevaExistencia - actual, motivo, null, usuarioId);
                 tx.Commit();
                 return nueva;
