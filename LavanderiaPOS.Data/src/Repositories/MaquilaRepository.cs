@@ -119,7 +119,7 @@ namespace LavanderiaPOS.Data.Repositories
                         c.Parameters.Add(P("@fecha", ToDb(envio.FechaEnvio == default(DateTime) ? DateTime.Now : envio.FechaEnvio)));
                         c.Parameters.Add(P("@destino", (object)envio.DestinoId ?? DBNull.Value));
                         c.Parameters.Add(P("@usuario", (object)envio.UsuarioId ?? DBNull.Value));
-                        c.Parameters.Add(P("@obs", string.IsNullOrWhiteSpace(envio.Observaciones) ? (object)null : envio.Observaciones.Trim()));
+                        c.Parameters.Add(P("@obs", string.IsNullOrWhiteSpace(envio.Observaciones) ? null : envio.Observaciones.Trim()));
                         c.Parameters.Add(P("@equipo", envio.Equipo));
                         envioId = Convert.ToInt32(c.ExecuteScalar());
                     }

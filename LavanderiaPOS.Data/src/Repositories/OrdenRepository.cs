@@ -112,7 +112,7 @@ namespace LavanderiaPOS.Data.Repositories
                     cmd.Parameters.Add(P("@total", orden.Total));
                     cmd.Parameters.Add(P("@ant", orden.Anticipo));
                     cmd.Parameters.Add(P("@saldo", orden.Saldo));
-                    cmd.Parameters.Add(P("@metodo", orden.MetodoPago.HasValue ? orden.MetodoPago.Value.ToString() : (string)null));
+                    cmd.Parameters.Add(P("@metodo", orden.MetodoPago.HasValue ? orden.MetodoPago.Value.ToString() : null));
                     cmd.Parameters.Add(P("@obs", orden.Observaciones));
                     cmd.Parameters.Add(P("@dom", orden.RequiereDomicilio ? 1 : 0));
                     // last_insert_rowid() runs in the same command on the same connection, so it
@@ -153,7 +153,7 @@ namespace LavanderiaPOS.Data.Repositories
                         cmd.Parameters.Add(P("@imp", d.Importe));
                         cmd.Parameters.Add(P("@obs", d.Observacion));
                         // A blank color is stored as NULL, and any other color is stored trimmed.
-                        cmd.Parameters.Add(P("@color", string.IsNullOrWhiteSpace(d.Color) ? (object)null : d.Color.Trim()));
+                        cmd.Parameters.Add(P("@color", string.IsNullOrWhiteSpace(d.Color) ? null : d.Color.Trim()));
                         cmd.ExecuteNonQuery();
                     }
                 }
