@@ -132,7 +132,7 @@ public sealed class RecepcionCompartidaRepository : BaseRepository
             conn.Execute("UPDATE recepciones_partidas SET cantidad=@cantidad WHERE recepcion_id=@id AND servicio_id=@servicio",new{id,servicio,cantidad=nueva},tx);
         }
         // Every change bumps the revision so that edits based on an older copy are rejected.
-        Revisar(conn,tx,id);return servicio;
+        SubirRevision(conn,tx,id);return servicio;
     }
 
     public int Editar(int id,int revision,int servicio,decimal cantidad,decimal costo,bool quitar,OperacionRecepcion operacion)
@@ -149,7 +149,7 @@ public sealed class RecepcionCompartidaRepository : BaseRepository
             ValidarPartida(cantidad,costo,partida.Unidad);
             conn.Execute("UPDATE recepciones_partidas SET cantidad=@cantidad,costo_unitario=@costo\n                        WHERE recepcion_id=@id AND servicio_id=@servicio",new{id,servicio,cantidad,costo},tx);
         }
-        Revisar(conn,tx,id);return servicio;
+        SubirRevision(conn,tx,id);return servicio;
     });
 
     public int Confirmar(int id,int revision,MetodoPago pago,string equipoCaja,OperacionRecepcion operacion)
@@ -231,7 +231,7 @@ public sealed class RecepcionCompartidaRepository : BaseRepository
         // Costs allow up to 6 decimals, for example 12.345678.
         if(costo<0||costo>Max||decimal.Round(costo,6)!=costo)throw new ArgumentException("Revisa el costo unitario.");
     }
-    static void Revisar(SQLiteConnection conn,SQLiteTransaction tx,int id)
+    static void SubirRevision(SQLiteConnection conn,SQLiteTransaction tx,int id)
         => conn.Execute("UPDATE recepciones_compartidas SET revision=revision+1 WHERE id=@id",new{id},tx);
 
     sealed class Recibo{public string Accion{get;set;}public string Contenido{get;set;}public int UsuarioId{get;set;}public int Resultado{get;set;}}
