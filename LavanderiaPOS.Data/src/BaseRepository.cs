@@ -26,7 +26,7 @@ namespace LavanderiaPOS.Data
             Factory = factory ?? throw new ArgumentNullException(nameof(factory));
         }
 
-        /// <summary>Devuelve una conexión abierta. El {@code using} del llamador cierra y libera el recurso.</summary>
+        /// <summary>Devuelve una conexión abierta. El <c>using</c> del llamador cierra y libera el recurso.</summary>
         protected SQLiteConnection Open() => Factory.OpenConnection();
 
         /// <summary>Crea y retorna un parámetro de consulta SQLite seguro.</summary>

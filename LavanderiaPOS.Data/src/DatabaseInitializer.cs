@@ -38,8 +38,8 @@ namespace LavanderiaPOS.Data
                 // ¿El archivo NO era ya una base de Mi Lavandería? SQLite
                 // crea archivos vacíos al abrirlos, así que lo detectamos por
                 // el contenido ANTES de inicializar: si tenía tablas de otra
-                // app, NO debe ganar las tablas {@code usuarios},
-                // {@code servicios}, {@code ordenes} y {@code app_estado} de
+                // app, NO debe ganar las tablas usuarios,
+                // servicios, ordenes y app_estado de
                 // este producto; eso podría alterar los datos que ya tenía.
                 using (SQLiteCommand comprobar = conn.CreateCommand())
                 {
