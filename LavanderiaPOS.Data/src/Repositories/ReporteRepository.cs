@@ -391,7 +391,7 @@ namespace LavanderiaPOS.Data.Repositories
                     }
                 };
 
-                // The outer WHERE appended at 360 and 361 filters this subquery, so both branches
+                // The outer WHERE appended for efe and tar filters this subquery, so both branches
                 // must keep metodo_pago. Only 'Efectivo' and 'Tarjeta' are summed, so collections
                 // under any other method never reach "Total cobrado".
                 string cobrosU = @"SELECT COALESCE(SUM(monto),0) FROM (SELECT monto,metodo_pago FROM pagos WHERE fecha>=@d AND fecha<@h UNION ALL SELECT monto,metodo_pago FROM abonos WHERE fecha>=@d AND fecha<@h)";
