@@ -110,10 +110,10 @@ namespace LavanderiaPOS.Data.Repositories
                 cmd.Parameters.Add(P("@pie", c.PieTicket));
                 // Flags are stored as integers, and anything other than an explicit false is
                 // written as 1.
-                cmd.Parameters.Add(P("@logo", c.MostrarLogo != false ? 1 : 0));
-                cmd.Parameters.Add(P("@pol", c.MostrarPoliticas != false ? 1 : 0));
+                cmd.Parameters.Add(P("@logo", c.MostrarLogo ? 1 : 0));
+                cmd.Parameters.Add(P("@pol", c.MostrarPoliticas ? 1 : 0));
                 cmd.Parameters.Add(P("@imp", c.ImpresoraPredeterminada));
-                cmd.Parameters.Add(P("@cajon", c.AbrirCajon != false ? 1 : 0));
+                cmd.Parameters.Add(P("@cajon", c.AbrirCajon ? 1 : 0));
                 cmd.Parameters.Add(P("@pin", c.CajonPin));
                 cmd.Parameters.Add(P("@msg", c.MensajePersonalizado));
                 // A blank or whitespace lada becomes "52"; otherwise it is trimmed, so " 52 " is
@@ -122,7 +122,7 @@ namespace LavanderiaPOS.Data.Repositories
                 cmd.Parameters.Add(P("@plantilla", c.WhatsAppPlantilla));
                 // Unlike the lada, a non-blank action is stored untrimmed.
                 cmd.Parameters.Add(P("@accion", string.IsNullOrWhiteSpace(c.TicketAccion) ? "preguntar" : c.TicketAccion));
-                cmd.Parameters.Add(P("@copiar", c.WhatsAppCopiarImagen != false ? 1 : 0));
+                cmd.Parameters.Add(P("@copiar", c.WhatsAppCopiarImagen ? 1 : 0));
                 cmd.ExecuteNonQuery();
             }
         }
@@ -156,7 +156,7 @@ namespace LavanderiaPOS.Data.Repositories
                 cmd.CommandText = @"UPDATE configuracion_respaldo SET carpeta=@carpeta,
                     auto_diario=@auto, ultimo_respaldo=@ultimo WHERE id=1";
                 cmd.Parameters.Add(P("@carpeta", c.Carpeta));
-                cmd.Parameters.Add(P("@auto", c.AutoDiario != false ? 1 : 0));
+                cmd.Parameters.Add(P("@auto", c.AutoDiario ? 1 : 0));
                 cmd.Parameters.Add(P("@ultimo", DateOrNull(c.UltimoRespaldo)));
                 cmd.ExecuteNonQuery();
             }

@@ -74,7 +74,7 @@ public class ProveedorRepository : BaseRepository, IProveedorRepository
         cmd.Parameters.Add(P("@d",p.Direccion));
         cmd.Parameters.Add(P("@o",p.Observaciones));
         // Any value other than false is stored as active (1).
-        cmd.Parameters.Add(P("@a",p.Activo!=false?1:0));
+        cmd.Parameters.Add(P("@a",p.Activo?1:0));
     }
 }
 }
