@@ -108,8 +108,7 @@ namespace LavanderiaPOS.Data.Repositories
                 // Only null becomes "80"; an empty or whitespace size is stored as given.
                 cmd.Parameters.Add(P("@tam", c.Tamano ?? "80"));
                 cmd.Parameters.Add(P("@pie", c.PieTicket));
-                // Flags are stored as integers, and anything other than an explicit false is
-                // written as 1.
+                // Flags are stored as integers, 1 or 0.
                 cmd.Parameters.Add(P("@logo", c.MostrarLogo ? 1 : 0));
                 cmd.Parameters.Add(P("@pol", c.MostrarPoliticas ? 1 : 0));
                 cmd.Parameters.Add(P("@imp", c.ImpresoraPredeterminada));

@@ -73,7 +73,7 @@ public class ProveedorRepository : BaseRepository, IProveedorRepository
         cmd.Parameters.Add(P("@c",p.Contacto));
         cmd.Parameters.Add(P("@d",p.Direccion));
         cmd.Parameters.Add(P("@o",p.Observaciones));
-        // Any value other than false is stored as active (1).
+        // Active is stored as 1, inactive as 0.
         cmd.Parameters.Add(P("@a",p.Activo?1:0));
     }
 }
