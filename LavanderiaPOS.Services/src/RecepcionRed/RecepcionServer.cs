@@ -29,7 +29,7 @@ namespace LavanderiaPOS.Services.RecepcionRed
         {
             this.app = app; recepciones = new RecepcionCompartidaService(app);
             cert = EstadoRecepcion.Certificado();
-            listener = new TcpListener(address ?? IPAddress.Any, 47847);
+            listener = new TcpListener(address ?? IPAddress.Any, Wire.Port);
             // Disposes the certificate if the port cannot be opened, since the object is never
             // constructed.
             try { listener.Start(20); } catch { cert.Dispose(); throw; }
@@ -189,7 +189,7 @@ namespace LavanderiaPOS.Services.RecepcionRed
             solicitud.Session = sesion;
             using (var cliente = new TcpClient())
             {
-                if (!cliente.ConnectAsync(vinculo.Host, 47847).Wait(4000)) throw new IOException("No se encuentra la caja principal. Revisa el vínculo y la conexión de red.");
+                if (!cliente.ConnectAsync(vinculo.Host, Wire.Port).Wait(4000)) throw new IOException("No se encuentra la caja principal. Revisa el vínculo y la conexión de red.");
                 // The callback replaces normal chain validation. Only a certificate whose raw-data
                 // hash equals the pin from the pairing link is accepted, which is how the
                 // self-signed certificate passes.

@@ -17,7 +17,7 @@ namespace LavanderiaPOS.Services.Red
         public string ServidorManual { get; set; }
 
         /// <summary>Puerto TCP del servidor (por defecto 8733).</summary>
-        public int PuertoTcp { get; set; } = 8733;
+        public int PuertoTcp { get; set; } = RedConstantes.PuertoTcpDefault;
 
         public RedConfig()
         {

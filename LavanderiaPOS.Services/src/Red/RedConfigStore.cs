@@ -30,7 +30,7 @@ namespace LavanderiaPOS.Services.Red
                 if (!File.Exists(Ruta())) return null;
                 var cfg = Json.Read<RedConfig>(File.ReadAllText(Ruta()));
                 if (string.IsNullOrWhiteSpace(cfg.EquipoNombre)) cfg.EquipoNombre = Environment.MachineName;
-                if (cfg.PuertoTcp <= 0) cfg.PuertoTcp = 8733;
+                if (cfg.PuertoTcp <= 0) cfg.PuertoTcp = RedConstantes.PuertoTcpDefault;
                 return cfg;
             }
             catch { return null; }

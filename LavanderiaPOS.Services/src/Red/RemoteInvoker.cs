@@ -46,7 +46,7 @@ namespace LavanderiaPOS.Services.Red
                         udp.EnableBroadcast = true;
                         udp.Client.ReceiveTimeout = 1500;
                         byte[] q = Encoding.UTF8.GetBytes("LAVANDERIAPOS?");
-                        udp.Send(q, q.Length, new IPEndPoint(IPAddress.Broadcast, 8734));
+                        udp.Send(q, q.Length, new IPEndPoint(IPAddress.Broadcast, RedConstantes.PuertoUdpDescubrimiento));
                         var remoto = new IPEndPoint(IPAddress.Any, 0);
                         byte[] r = udp.Receive(ref remoto);     // bloquea hasta el timeout o la respuesta
                         string texto = Encoding.UTF8.GetString(r);

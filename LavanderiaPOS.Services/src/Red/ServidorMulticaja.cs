@@ -44,7 +44,7 @@ namespace LavanderiaPOS.Services.Red
 
         public ServidorMulticaja(int puertoTcp, IEnumerable<KeyValuePair<Type, object>> repos)
         {
-            _puertoTcp = puertoTcp <= 0 ? 8733 : puertoTcp;
+            _puertoTcp = puertoTcp <= 0 ? RedConstantes.PuertoTcpDefault : puertoTcp;
             foreach (var kv in repos)
             {
                 _reposPorNombre[kv.Key.FullName] = kv.Value;
@@ -91,7 +91,7 @@ namespace LavanderiaPOS.Services.Red
         {
             try
             {
-                _udp = new UdpClient(8734);             // si ya lo ocupa otra instancia, falla y se ignora abajo
+                _udp = new UdpClient(RedConstantes.PuertoUdpDescubrimiento);             // si ya lo ocupa otra instancia, falla y se ignora abajo
                 while (_activo)
                 {
                     IPEndPoint remoto = new IPEndPoint(IPAddress.Any, 0);
