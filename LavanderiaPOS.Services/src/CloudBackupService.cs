@@ -425,13 +425,12 @@ namespace LavanderiaPOS.Services
                 (linked ? "La nube espera su primer respaldo" : "Activa tu copia en la nube")));
             if (linked && !CloudUploadsEnabled && !busy)
                 publicStage = "Envíos de nube en pausa · copias locales disponibles";
-            var result = new CloudBackupStatus { Primary = primary, Linked = linked, DeviceAuthorized = device != null, Busy = busy, Pending = pending, UpToDate = upToDate, Stage = publicStage, Percent = upToDate ? 100 : busy ? percent : 0,
+            return new CloudBackupStatus { Primary = primary, Linked = linked, DeviceAuthorized = device != null, Busy = busy, Pending = pending, UpToDate = upToDate, Stage = publicStage, Percent = upToDate ? 100 : busy ? percent : 0,
                 Detail = linked && !CloudUploadsEnabled ? "Las copias locales siguen disponibles. Reanuda el interruptor de nube para volver a enviar." : upToDate ? "La nube confirmó el archivo completo de esta sucursal." : !linked ? "Tus copias locales funcionan. Para añadir la nube, crea tu cuenta o entra a una cuenta que ya exista." : pending ? "Tu última copia local se conserva. Se reintentará el envío automáticamente." : "Consulta las fechas de la última copia; una copia anterior no confirma los cambios posteriores.",
                 LastLocalUtc = local?.CreatedUtc ?? device?.LastLocalUtc,
                 LastCloudUtc = device?.LastCloudUtc ?? device?.LastCloud,
                 LocalPath = local?.Path, Email = device?.Email, Branch = device?.Branch?.Name, Error = LastError,
                 IntervalMinutes = AutomaticMinutes, Automatic = AutomaticEnabled };
-            return result;
         }
         /// <summary>Reads the account list only while Cuenta and esta sucursal remain identical.</summary>
         public async System.Threading.Tasks.Task<List<CloudBackup>> RemoteHistory(CloudReply account = null)

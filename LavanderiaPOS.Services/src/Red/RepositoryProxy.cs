@@ -23,7 +23,7 @@ namespace LavanderiaPOS.Services.Red
 
         public static T Crear<T>(RemoteInvoker invoker) where T : class
         {
-            return (T)(object)new RepositoryProxy(typeof(T), invoker).GetTransparentProxy();
+            return (T)new RepositoryProxy(typeof(T), invoker).GetTransparentProxy();
         }
 
         public override IMessage Invoke(IMessage msg)
