@@ -79,9 +79,9 @@ namespace LavanderiaPOS.Services
         /// The file name is a hash of the upper-cased full database path, so each database gets its
         /// own state file and paths differing only in case share one.
         /// </summary>
-        private static string StatePath(string directory, string overrideFolder = null) =>
+        private static string StatePath(string databasePath, string overrideFolder = null) =>
             Path.Combine(overrideFolder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LavanderiaPOS", "respaldos"),
-                AccessTokens.Hash(Path.GetFullPath(directory).ToUpperInvariant()) + ".bin");
+                AccessTokens.Hash(Path.GetFullPath(databasePath).ToUpperInvariant()) + ".bin");
         /// <summary>Stores the exact cloud permission used by the primary route for that data folder.</summary>
         public static void SaveState(string directory, CloudDeviceState state, string overrideFolder = null) =>
             WriteState(StatePath(Path.Combine(directory, "lavanderia.db"), overrideFolder), state);
@@ -225,7 +225,7 @@ namespace LavanderiaPOS.Services
         /// <summary>
         /// Strings without an offset are read as UTC. Unparseable text gives null.
         /// </summary>
-        private static DateTime? Utc(string value) => DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var value2) ? value2.UtcDateTime : null;
+        private static DateTime? Utc(string value) => DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var parsed) ? parsed.UtcDateTime : null;
         /// <summary>
         /// Due when the time is missing, lies more than 5 minutes in the future, or the interval
         /// has elapsed. Example: last 10:00 with 15 minutes is not due at 10:14 but is due at

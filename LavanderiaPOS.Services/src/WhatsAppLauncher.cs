@@ -62,8 +62,8 @@ namespace LavanderiaPOS.Services
             {
                 // "55 1234 5678" with lada "52" gives "525512345678". Ten digits typed with a
                 // leading + or 00 skip this branch and end as null.
-                var conPais2 = codigoPais + t;
-                return conPais2.Length <= 15 ? conPais2 : null;
+                var conPais = codigoPais + t;
+                return conPais.Length <= 15 ? conPais : null;
             }
             // ya con código de país (11-15 dígitos) y no empieza en 0
             if (t.Length >= 11 && t.Length <= 15 && t[0] != '0') return t;
