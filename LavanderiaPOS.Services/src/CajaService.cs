@@ -5,7 +5,7 @@ using LavanderiaPOS.Data.Repositories;
 
 namespace LavanderiaPOS.Services
 {
-    /// <summary>Apertura, movimientos, arqueo y cierre de caja [RF-06..09].</summary>
+    /// <summary>Apertura, movimientos, arqueo y cierre de caja.</summary>
     public class CajaService
     {
         private readonly ICajaRepository _repo;
@@ -25,7 +25,7 @@ namespace LavanderiaPOS.Services
         /// </summary>
         public CajaApertura CajaAbierta() => _repo.AperturaAbierta(_app.Equipo);
 
-        /// <summary>Abre la caja del día en esta computadora [RF-06].</summary>
+        /// <summary>Abre la caja del día en esta computadora.</summary>
         public CajaApertura AbrirCaja(decimal fondoInicial, string observaciones)
         {
             _app.Sesion.ExigirPermiso("caja.abrir");
@@ -52,7 +52,7 @@ namespace LavanderiaPOS.Services
             return apertura;
         }
 
-        /// <summary>Registra un movimiento manual (retiro, ingreso, fondo, pérdida) [RF-07].</summary>
+        /// <summary>Registra un movimiento manual (retiro, ingreso, fondo, pérdida).</summary>
         public void RegistrarMovimiento(TipoMovimientoCaja tipo, string concepto, decimal monto, string referencia = null,
             bool verificarPermiso = true)
         {
@@ -80,7 +80,7 @@ namespace LavanderiaPOS.Services
             return _repo.CalcularArqueo(_app.CajaActual.Id);
         }
 
-        /// <summary>Realiza el corte de caja y la cierra [RF-08, RF-09].</summary>
+        /// <summary>Realiza el corte de caja y la cierra.</summary>
         public CajaCorte CerrarCaja(decimal efectivoContado, string observaciones)
         {
             _app.Sesion.ExigirPermiso("caja.cerrar");

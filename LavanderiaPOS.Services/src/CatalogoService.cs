@@ -4,7 +4,7 @@ using LavanderiaPOS.Data.Repositories;
 
 namespace LavanderiaPOS.Services
 {
-    /// <summary>Mantenimiento del catálogo de servicios y categorías [RF-04].</summary>
+    /// <summary>Mantenimiento del catálogo de servicios y categorías.</summary>
     public class CatalogoService
     {
         private readonly ICatalogoRepository _repo;

@@ -5,7 +5,7 @@ using LavanderiaPOS.Data.Repositories;
 
 namespace LavanderiaPOS.Services
 {
-    /// <summary>Gestión de clientes del negocio [RF-03].</summary>
+    /// <summary>Gestión de clientes del negocio.</summary>
     public class ClienteService
     {
         private readonly IClienteRepository _repo;
