@@ -59,7 +59,7 @@ namespace LavanderiaPOS.Services
             }
         }
 
-        /// <summary>Each caller gets its own copy: the first commit's callers clear the token of the owner they were given.</summary>
+        /// <summary>Each caller gets its own copy: some callers clear the token of the owner they were given.</summary>
         static CloudReply Copia(CloudReply o) => new CloudReply { Token = o.Token, AccountId = o.AccountId, Email = o.Email, State = o.State, OperationId = o.OperationId, Message = o.Message,
             DeviceToken = o.DeviceToken, DeviceId = o.DeviceId, BackupId = o.BackupId, Branch = o.Branch, Branches = o.Branches, Backups = o.Backups };
 
