@@ -292,7 +292,7 @@ namespace LavanderiaPOS.UI.Forms
             // dialog, in "reset" mode.
             if (!reset && app.Nube.State() != null)
             {
-                var current = app.CuentaNube.Current(1);
+                var current = app.CuentaNube.Current(OwnerAccountSession.Cuenta);
                 if (current != null) return current;
             }
             using (var dialog = new CloudBackupForm(app, null, true,
@@ -305,7 +305,7 @@ namespace LavanderiaPOS.UI.Forms
             // Nothing here is truly awaited; the method completes synchronously behind a Task
             // signature.
             await Task.CompletedTask;
-            return app.CuentaNube.Current(1);
+            return app.CuentaNube.Current(OwnerAccountSession.Cuenta);
         }
 
         private void Updated()
