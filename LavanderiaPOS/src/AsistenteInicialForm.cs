@@ -14,7 +14,7 @@ namespace LavanderiaPOS.UI.Forms
     /// </summary>
     public sealed class AsistenteInicialForm : Form
     {
-        readonly AppServices _s;
+        readonly AppServices _app;
         readonly Func<IAccountServicesFlow> flowFactory;
         AccountServicesForm? account;
         readonly TextBox nombre = Input(120), usuario = Input(80), clave = Input(128), confirmar = Input(128);
@@ -42,15 +42,15 @@ namespace LavanderiaPOS.UI.Forms
         /// True only when this wizard created the administrator and the current session belongs to
         /// that same user id.
         /// </summary>
-        public bool AutenticadoEnEstaInstalacion => created && createdUserId > 0 && _s.UsuarioActual is not null && _s.UsuarioActual.Id == createdUserId;
+        public bool AutenticadoEnEstaInstalacion => created && createdUserId > 0 && _app.UsuarioActual is not null && _app.UsuarioActual.Id == createdUserId;
         
         public AsistenteInicialForm(AppServices services,
             Func<IAccountServicesFlow>? flowFactory = null,
             bool addBranch = false)
         {
             this.addBranch = addBranch;
-            _s = services ?? throw new ArgumentNullException(nameof(services));
-            this.flowFactory = flowFactory ?? (() => _s.CuentaCompartida);
+            _app = services ?? throw new ArgumentNullException(nameof(services));
+            this.flowFactory = flowFactory ?? (() => _app.CuentaCompartida);
             Text = "Mi Lavandería · Configuración inicial";
             Name = "AsistenteInicial";
             Font = AccessStyle.Font(10);
@@ -116,7 +116,7 @@ namespace LavanderiaPOS.UI.Forms
                 {
                     // Built once. When adding a branch the branch name is left empty rather than
                     // "Principal".
-                    account = new(_s, flowFactory, new()
+                    account = new(_app, flowFactory, new()
                         { Branch = addBranch ? "" : "Principal", BranchPurpose = addBranch ? "new-branch" : null, NeedsLocalPassword=true, Summary="Elige los servicios que quieres activar. El respaldo local automático queda disponible aunque los omitas." },
                         EnsureLocal, FreshLocalPassword);
                     account.TopLevel=false; account.FormBorderStyle=FormBorderStyle.None; account.Dock=DockStyle.Fill;
@@ -149,9 +149,9 @@ namespace LavanderiaPOS.UI.Forms
                 toggle.LinkClicked += (_, _) => optional.Visible = !optional.Visible;
                 AccessStyle.Add(p, toggle); AccessStyle.Add(p, optional);
                 Field(optional, "Ruta del logo", logoPath);
-                var reviewLogo = AccessStyle.Action("Elegir imagen");
-                reviewLogo.Click += (_,_)=>{using var dialog=new OpenFileDialog{Filter="Imágenes|*.png;*.jpg;*.jpeg;*.bmp"}; if(dialog.ShowDialog(this)==DialogResult.OK)logoPath.Text=dialog.FileName;};
-                AccessStyle.Add(optional, reviewLogo);
+                var chooseLogo = AccessStyle.Action("Elegir imagen");
+                chooseLogo.Click += (_,_)=>{using var dialog=new OpenFileDialog{Filter="Imágenes|*.png;*.jpg;*.jpeg;*.bmp"}; if(dialog.ShowDialog(this)==DialogResult.OK)logoPath.Text=dialog.FileName;};
+                AccessStyle.Add(optional, chooseLogo);
                 AccessStyle.Add(optional, AccessStyle.Copy("Impresora y ancho del ticket", 10, true));
                 AccessStyle.Add(optional, printer); AccessStyle.Add(optional, paper);
             }
@@ -201,7 +201,7 @@ namespace LavanderiaPOS.UI.Forms
             if (!created)
             {
                 ValidateLocalData();
-                new FirstRunService(_s.Factory).Completar(nombre.Text, usuario.Text, clave.Text,
+                new FirstRunService(_app.Factory).Completar(nombre.Text, usuario.Text, clave.Text,
                     negocio.Text, direccion.Text, telefono.Text, choices, logoPath.Text.Trim(),
                     printer.SelectedItem?.ToString(), paper.SelectedIndex == 1 ? "58" : "80");
                 // Kept to sign in afterwards. The user name is trimmed, while the password is kept
@@ -210,16 +210,16 @@ namespace LavanderiaPOS.UI.Forms
                 backToBusiness.Visible = false;
             }
             // Reloaded on every call, including retries after the account already exists.
-            _s.OnlineConfig.Recargar();
+            _app.OnlineConfig.Recargar();
             if (!AutenticadoEnEstaInstalacion)
             {
-                Usuario? signedIn = _s.Sesion.IniciarSesion(committedUser!, committedPassword!);
+                Usuario? signedIn = _app.Sesion.IniciarSesion(committedUser!, committedPassword!);
                 // On the first sign-in createdUserId is 0, so any successful login is accepted.
                 // After that, a different user id is refused.
                 if (signedIn is null || (createdUserId > 0 && createdUserId != signedIn.Id))
                     throw new InvalidOperationException("La cuenta local ya se guardó. Revisa tu acceso para continuar.");
                 createdUserId = signedIn.Id;
-                _s.BitacoraSrv.Registrar("Inicio de sesión", "usuarios", signedIn.Id, "Configuración inicial terminada");
+                _app.BitacoraSrv.Registrar("Inicio de sesión", "usuarios", signedIn.Id, "Configuración inicial terminada");
             }
         }
 
