@@ -10,7 +10,7 @@ namespace LavanderiaPOS.UI.Forms
     /// o con un código de emergencia sin internet.</summary>
     public sealed class EmailPasswordRecoveryForm : Form
     {
-        private readonly AppServices s;
+        private readonly AppServices app;
         private readonly TextBox email, code, password, confirm;
         private readonly ComboBox accounts;
         private readonly Button send, save;
@@ -28,7 +28,7 @@ namespace LavanderiaPOS.UI.Forms
 
         public EmailPasswordRecoveryForm(AppServices services)
         {
-            s = services;
+            app = services;
             var l = AccessFormLayout.Start(this, "Recupera tu acceso",
                 "Escribe tu correo registrado. Te enviaremos tu usuario y una autorización para elegir una contraseña nueva.");
             ClientSize = new Size(520, 690);
@@ -87,7 +87,7 @@ namespace LavanderiaPOS.UI.Forms
             status.ForeColor = UiTheme.TextoSuave;
             try
             {
-                var matches = s.CorreoAcceso.Accounts(email.Text);
+                var matches = app.CorreoAcceso.Accounts(email.Text);
                 // When the email matches several accounts and none is chosen, the list is shown
                 // and sending stops until the user picks one and presses send again.
                 if (matches.Count > 1 && accounts.SelectedItem == null)
@@ -100,7 +100,7 @@ namespace LavanderiaPOS.UI.Forms
                 }
                 var selected = accounts.SelectedItem as AccessAccount;
                 // With no selection, user id 0 is sent.
-                var r = await s.CorreoAcceso.BeginReset(email.Text, selected?.UserId ?? 0);
+                var r = await app.CorreoAcceso.BeginReset(email.Text, selected?.UserId ?? 0);
                 requestId = r.RequestId;
                 // The server's RetryAfterSeconds drives the countdown. For example, 60 keeps
                 // resending disabled for a minute.
@@ -135,10 +135,10 @@ namespace LavanderiaPOS.UI.Forms
                     // Control values are copied on the UI thread before Task.Run, because the
                     // controls must not be read from the worker.
                     string otp = code.Text, pass = password.Text, confirmation = confirm.Text;
-                    result = await Task.Run(() => s.CorreoAcceso.ResetOffline(otp, pass, confirmation));
+                    result = await Task.Run(() => app.CorreoAcceso.ResetOffline(otp, pass, confirmation));
                 }
                 else
-                    result = await s.CorreoAcceso.Reset(requestId, autoCode ?? code.Text, password.Text, confirm.Text);
+                    result = await app.CorreoAcceso.Reset(requestId, autoCode ?? code.Text, password.Text, confirm.Text);
                 RecoveredUsername = result.Username;
                 password.Clear(); confirm.Clear();
                 status.ForeColor = UiTheme.Exito;
