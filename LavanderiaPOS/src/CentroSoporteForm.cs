@@ -46,11 +46,11 @@ public sealed class CentroSoporteForm : AppForm
         // click.
         AccessStyle.Add(stack, Card("Asistencia remota", "Comparte tu ID de RustDesk con soporte. Tú aceptas la conexión y puedes desconectarla al terminar.", RustDeskPath() is null ? "Preparar asistencia" : "Abrir RustDesk", Remote));
 
-        var info2 = $"Mi Lavandería {_version} · {Mode()}";
-        AccessStyle.Add(stack, AccessStyle.Copy(info2, 9, false));
+        var summary = $"Mi Lavandería {_version} · {Mode()}";
+        AccessStyle.Add(stack, AccessStyle.Copy(summary, 9, false));
         var copy = new LinkLabel { Text = "Copiar información del equipo", AutoSize = true, LinkColor = AccessStyle.Accent, Margin = new Padding(0, 0, 0, 12) };
         // Clipboard failures go through Try and are shown instead of thrown.
-        copy.Click += (_, _) => Try(() => { Clipboard.SetText(info2); copy.Text = "Información copiada"; });
+        copy.Click += (_, _) => Try(() => { Clipboard.SetText(summary); copy.Text = "Información copiada"; });
         AccessStyle.Add(stack, copy);
 
         body.Controls.Add(stack);
