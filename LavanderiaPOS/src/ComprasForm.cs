@@ -79,9 +79,9 @@ namespace LavanderiaPOS.UI.Forms
             bClose.SetColores(Theme.Secundario, Color.FromArgb(96, 125, 139));
             bClose.Click += (s, e) => Close();
             // Recepción compartida
-            var bMp = new FlatActionButton { Text = "Recepción compartida", Size = new Size(175, 44) };
-            bMp.SetColores(Theme.Primario, Theme.PrimarioOsc);
-            bMp.Click += Mp_Click;
+            var bRecepcion = new FlatActionButton { Text = "Recepción compartida", Size = new Size(175, 44) };
+            bRecepcion.SetColores(Theme.Primario, Theme.PrimarioOsc);
+            bRecepcion.Click += RecepcionCompartida_Click;
 
             // Conectar cajas principal↔sucursal
             var bConectar = new FlatActionButton { Text = "Cajas vinculadas", Size = new Size(150, 44) };
@@ -92,7 +92,7 @@ namespace LavanderiaPOS.UI.Forms
             };
             // The bar flows right to left, so "Nueva compra" ends up rightmost and "Cerrar"
             // leftmost.
-            bar.Controls.Add(bNueva); bar.Controls.Add(bMp); bar.Controls.Add(bConectar); bar.Controls.Add(bClose);
+            bar.Controls.Add(bNueva); bar.Controls.Add(bRecepcion); bar.Controls.Add(bConectar); bar.Controls.Add(bClose);
             Controls.Add(bar);
 
             // Docking is laid out from the back of the z-order forward. Sending the filter panel
@@ -131,13 +131,13 @@ namespace LavanderiaPOS.UI.Forms
         }
 
         // Abre la recepción compartida.
-        private void Mp_Click(object sender, EventArgs e)
+        private void RecepcionCompartida_Click(object sender, EventArgs e)
         {
             try
             {
                 // Backend: red (cliente) o local/Principal (sesión propia).
                 Func<RecepcionRed.Request, RecepcionRed.Response> backend =
-                    _app.Factory != null ? new RecepcionRed.RecepcionCompartidaService(_app).Local : (Func<RecepcionRed.Request, RecepcionRed.Response>)null;
+                    _app.Factory != null ? new RecepcionRed.RecepcionCompartidaService(_app).Local : null;
                 using (var f = new RecepcionCompartidaForm(backend, null, _app.Equipo))
                 {
                     // La recepción sólo se cierra con «Cerrar» (Cancel), también después de confirmar la factura.
