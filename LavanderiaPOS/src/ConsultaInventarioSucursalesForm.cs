@@ -8,7 +8,6 @@ using Dalrarel.Access.Backups;
 using LavanderiaPOS.Core.Cloud;
 using LavanderiaPOS.Services;
 using LavanderiaPOS.UI.Controls;
-using CP = LavanderiaPOS.Services.CloudBackupClient;
 
 namespace LavanderiaPOS.UI.Forms;
 
@@ -110,7 +109,7 @@ public sealed class ConsultaInventarioSucursalesForm : AppForm
         var accepted = false;
         try
         {
-            var response = await new CP(AppServices.RaizNube() + "lavanderia-local-respaldos/api/v1/").Request("branches", next.Token!);
+            var response = await new CloudBackupClient(AppServices.RaizNube() + "lavanderia-local-respaldos/api/v1/").Request("branches", next.Token!);
             // Checked again after the await because the linked state can change while the request
             // is pending.
             Require();
