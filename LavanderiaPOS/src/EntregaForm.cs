@@ -211,7 +211,7 @@ namespace LavanderiaPOS.UI.Forms
             if (cobro < 0) cobro = 0;
             // Only a value of 1 is charged as card. Any other value, including the initial 0
             // before either button is pressed, is charged as cash.
-            Core.Enums.MetodoPago metodo = _tipoPago == 1 ? Core.Enums.MetodoPago.Tarjeta : Core.Enums.MetodoPago.Efectivo;
+            Core.Enums.MetodoPago metodo = _tipoPago == (int)Core.Enums.MetodoPago.Tarjeta ? Core.Enums.MetodoPago.Tarjeta : Core.Enums.MetodoPago.Efectivo;
             // Aviso si aún hay prendas de esta orden en manos del proveedor de maquila.
             try
             {
