@@ -364,7 +364,7 @@ namespace LavanderiaPOS.UI.Forms
             TextBox business = Field("Nombre del negocio", "NombreNegocioNube"); business.Text = services?.ConfiguracionSrv.ObtenerNegocio()?.Nombre ?? "";
             TextBox branch = Field("Nombre de la sucursal (por ejemplo Centro)", "NombreSucursalNube"); branch.Text = services?.Nube?.State()?.Branch?.Name ?? "";
             // The name fields and business choice only matter when creating a branch.
-            Action selection = new Action(() => { bool create = (branches.SelectedItem as BranchChoice)?.Value == null; business.Enabled = businesses.Enabled = branch.Enabled = create; });
+            Action selection = () => { bool create = (branches.SelectedItem as BranchChoice)?.Value == null; business.Enabled = businesses.Enabled = branch.Enabled = create; };
             branches.SelectedIndexChanged += (a, e) => selection(); selection();
             Button("Autorizar esta sucursal y crear su primera copia", "AutorizarPrincipalNube", async () => {
                 if (services == null) throw new InvalidOperationException("Abre la autorización desde el centro de respaldos de esta lavandería.");
