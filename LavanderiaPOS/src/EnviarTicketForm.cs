@@ -128,7 +128,7 @@ namespace LavanderiaPOS.UI.Forms
                 { "fecha", orden.FechaRecepcion.ToString("dd/MM/yyyy HH:mm") }
             };
             // The filled-in greeting plus the ticket summary is capped at 1500 characters.
-            return TicketTexto.MensajeAcotado(TicketTexto.AplicarPlantilla(saludo, datos), doc, 1500);
+            return TicketTexto.MensajeAcotado(TicketTexto.AplicarPlantilla(saludo, datos), doc, WhatsAppLauncher.MaxCaracteres);
         }
 
         private static void CompletarTelefono(AppServices app, Orden orden)
