@@ -299,7 +299,7 @@ namespace LavanderiaPOS.UI.Forms
             };
             ConstruirCuerpo();
             BtnAceptar.Text = "Guardar";
-            BtnAceptar.Click += (s1, e2) => Guardar();
+            BtnAceptar.Click += (_, __) => Guardar();
         }
 
         private void ConstruirCuerpo()
